@@ -99,7 +99,7 @@ namespace EjectionSeats
                 }
             }
             // Quick-links: a small sphere each side of the hub.
-            var links = new MeshKit();
+            var links = new MeshKit(1);
             links.Sphere(new Vector3(-0.2f, 0f, 0f), 0.022f);
             links.Sphere(new Vector3(0.2f, 0f, 0f), 0.022f);
             var linksGo = new GameObject("links");

@@ -16,11 +16,18 @@ namespace EjectionSeats
         public List<string> obstructions = new List<string>();
 
         // Which seat this pose belongs to, -1 when none.
+        /// <summary>
+        /// -1 until assigned; seats read from an interior keep their place in its list, so indices
+        /// can skip.
+        /// </summary>
         public int seatIndex = -1;
 
         // Whether the pose was taken from the interior view.
         public bool fromIVA;
 
+        /// <summary>
+        /// Length of the exit path inside the cockpit itself, never below 0.4.
+        /// </summary>
         public float exitDistance;
 
         private Vector3 lPos, lUp, lFwd, lRight, lDir;
