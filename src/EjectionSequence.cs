@@ -1141,7 +1141,7 @@ namespace EjectionSeats
             foreach (var c in eva.GetComponentsInChildren<Collider>(true)) if (c != null) Physics.IgnoreCollision(seatBox, c, true);
             foreach (var vc in vesselColliders) if (vc != null) Physics.IgnoreCollision(seatBox, vc, true);
             SeatNoCollide.Apply(seat, Time.time + SeatNoCollideAfter);   // so it cannot knock its own kerbal sideways
-            var rbody = EjectionDebris.MakePhysical(seat, eva.part, 0.06f, S.seatLifetime, ReapplyEvery);
+            var rbody = EjectionDebris.MakePhysical(seat, eva.part, 0.06f, S.seatLifetime, S.seatDragArea);
             // The seat drops back 2.5 m/s and down 1.2 m/s while the kerbal gains 1.4 forward and
             // 0.6 up, so they part at about 3.9 and 1.8 m/s.
             rbody.velocity = vel - fwd * 2.5f - up * 1.2f;

@@ -4,6 +4,8 @@ namespace UnityEngine
     public sealed class ParticleSystem : Component
     {
         public bool isPlaying { get; private set; }
+        public int emitted { get; private set; }   // particles asked for by Emit (nothing is simulated)
+        public void Emit(int count) { emitted += count; }
         public void Play() { foreach (var p in GetComponentsInChildren<ParticleSystem>(true)) p.isPlaying = true; }
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
