@@ -40,7 +40,7 @@ namespace EjectionSeats
             yield return null;   // let the main menu itself get on screen first
 
             // Clears any earlier run so the log reports this prewarm only.
-            sw.Reset();
+            sw.Reset(); steps = 0;
             var s = EjectionSettings.Get();
             var restock = SeatTheme.UseReStock(s);
             Step(() =>
