@@ -55,6 +55,12 @@ namespace EjectionSeats
 
             // --- Break the canopy away first, on its own, before any seat leaves. -----
             if (part == null || part.vessel == null) { Object.Destroy(gameObject); yield break; }
+            // The cockpit moved during that frame: the seats and their columns follow it (one column per seat).
+            for (int i = 0; i < plan.seats.Count && i < plan.columns.Count; i++)
+            {
+                plan.seats[i].Refresh(part.transform);
+                var col = plan.columns[i]; col.origin = plan.seats[i].pos; col.dir = plan.seats[i].ejectDir; plan.columns[i] = col;
+            }
             sw.Reset(); sw.Start();
             GameObject canopy = null;
             if (m.blowCanopy)
