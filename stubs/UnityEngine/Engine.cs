@@ -102,7 +102,7 @@ namespace UnityEngine
             foreach (var g in gos.ToArray()) Kill(g);
             gos.Clear(); mbs.Clear(); rbs.Clear(); cols.Clear(); cos.Clear(); pending.Clear(); timed.Clear();
             Physics.ignored.Clear(); Physics.gravity = new Vector3(0f, -9.81f, 0f);
-            Time.rtBase += Time.ut; Time.t = Time.ut = 0; Time.dt = Step; Time.frame = 0; Time.timeScale = 1f;
+            Time.rtBase += Time.ut; Time.t = Time.ut = 0; Random.InitState(1); Time.dt = Step; Time.frame = 0; Time.timeScale = 1f;
             quit = false; Camera.main = null; AudioListener.volume = 1f;
             Exceptions.Clear();
             Raise(Resetting);
