@@ -61,7 +61,6 @@ public class ConfigNode
     public ConfigNode AddNode(ConfigNode node) { nodes.Add(node); return node; }
     public void AddValue(string name, string value) => values.Add(new KeyValuePair<string, string>(name, value));
     public bool HasValue(string name) => values.Exists(v => v.Key == name);
-    public bool HasNode(string name) => nodes.Exists(n => n.name == name);
     public string GetValue(string name) { foreach (var v in values) if (v.Key == name) return v.Value; return null; }
     public ConfigNode GetNode(string name) => nodes.Find(n => n.name == name);
     public ConfigNode[] GetNodes(string name) => nodes.FindAll(n => n.name == name).ToArray();

@@ -22,7 +22,6 @@ public class PartLoader
 {
     internal static readonly List<AvailablePart> parts = new List<AvailablePart>();
     internal static readonly Dictionary<string, InternalModel> internals = new Dictionary<string, InternalModel>();
-    public static List<AvailablePart> LoadedPartsList => parts;
     public static AvailablePart getPartInfoByName(string partname) => parts.Find(p => p.name == partname);
     public static InternalModel GetInternalPart(string internalName)
     { InternalModel m; return internalName != null && internals.TryGetValue(internalName, out m) && m ? m : null; }

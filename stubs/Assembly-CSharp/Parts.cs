@@ -122,7 +122,6 @@ public class Vessel : MonoBehaviour
 
 public class ShipConstruct
 {
-    public string shipName = "Untitled Space Craft";
     public List<Part> parts = new List<Part>();
 }
 

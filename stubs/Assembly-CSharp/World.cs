@@ -23,7 +23,6 @@ public struct Vector3d
 // Pressure p = 101.325 exp(-h/5600) kPa up to atmosphereDepth, 288.15 K, ideal-gas density (1.225 kg/m³ at the ground).
 public class CelestialBody : MonoBehaviour
 {
-    public string bodyName = "Kerbin";
     public bool atmosphere = true;
     public double atmosphereDepth = 70000;
     public double GetAltitude(Vector3d position) => position.y;

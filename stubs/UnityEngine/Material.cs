@@ -93,7 +93,6 @@ namespace UnityEngine
         internal readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
         public void SetColor(string name, Color value) { colors[name] = value; }
         public Color GetColor(string name) { Color c; return colors.TryGetValue(name, out c) ? c : new Color(0f, 0f, 0f, 0f); }
-        public bool isEmpty => colors.Count == 0;
         public void Clear() { colors.Clear(); }
 
         // Renderer.Get/SetPropertyBlock hooks: value copies, a null source clears.

@@ -16,7 +16,6 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public IndexFormat indexFormat { get; set; }
         public bool isReadable => true;
-        public int vertexCount => verts.Length;
 
         static T[] Copy<T>(T[] a) => a == null ? new T[0] : (T[])a.Clone();
 

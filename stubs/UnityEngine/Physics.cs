@@ -66,7 +66,6 @@ namespace UnityEngine
             if (!collider1 || !collider2) return;
             if (ignore) ignored.Add(Key(collider1, collider2)); else ignored.Remove(Key(collider1, collider2));
         }
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => ignored.Contains(Key(collider1, collider2));
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction, true).Count > 0;

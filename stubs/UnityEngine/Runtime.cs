@@ -12,13 +12,11 @@ namespace UnityEngine
         internal static float dt = Engine.Step;
         internal static int frame;
         public static float time => (float)t;
-        public static float fixedTime => (float)t;
         public static float deltaTime => dt;
         public static float fixedDeltaTime => timeScale > 0f ? Engine.Step * timeScale : Engine.Step;
         public static float unscaledTime => (float)ut;
         public static float realtimeSinceStartup => (float)(rtBase + ut);
         public static float timeScale { get; set; } = 1f;
-        public static int frameCount => frame;
     }
 
     public static class Debug
