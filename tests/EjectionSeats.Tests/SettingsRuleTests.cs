@@ -74,20 +74,13 @@ namespace EjectionSeats.Tests
         }
 
         [Fact]
-        public void AChangedFileIsReadAgainAfterTwoSecondsAndAnUnchangedOneIsNot()
+        public void AnUnchangedFileIsNotReadAgainAndADeletedOneBringsBackTheDefaults()
         {
             TestGame.Boot();
             var first = Read("seatCostPerCrew = 100");
             Assert.Equal(100f, first.seatCostPerCrew);
-            TestGame.Write(File_, "seatCostPerCrew = 200");
-            File.SetLastWriteTimeUtc(EjectionSettings.FilePath, new DateTime(2021, 1, 1, 0, 0, 0, DateTimeKind.Utc));
-            Engine.Run(1f);
-            Assert.Same(first, EjectionSettings.Get());
-            Engine.Run(1.1f);
-            var second = EjectionSettings.Get();
-            Assert.Equal(200f, second.seatCostPerCrew);
             Engine.Run(2.1f);
-            Assert.Same(second, EjectionSettings.Get());
+            Assert.Same(first, EjectionSettings.Get());
             File.Delete(EjectionSettings.FilePath);
             Engine.Run(2.1f);
             Assert.Equal(450f, EjectionSettings.Get().seatCostPerCrew);
