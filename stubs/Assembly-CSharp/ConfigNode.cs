@@ -22,7 +22,7 @@ public class ConfigNode
         catch (Exception) { return null; }
     }
 
-    public static ConfigNode Parse(string text)
+    static ConfigNode Parse(string text)
     {
         var root = new ConfigNode("root");
         var stack = new Stack<ConfigNode>();
@@ -89,17 +89,5 @@ public class ConfigNode
         if (p.Length != 3) throw new FormatException("not a vector: " + vectorString);
         Func<string, float> f = s => float.Parse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture);
         return new Vector3(f(p[0]), f(p[1]), f(p[2]));
-    }
-
-    public override string ToString()
-    {
-        var sb = new StringBuilder();
-        Write(sb, "");
-        return sb.ToString();
-    }
-    void Write(StringBuilder sb, string ind)
-    {
-        foreach (var v in values) sb.Append(ind).Append(v.Key).Append(" = ").Append(v.Value).Append('\n');
-        foreach (var n in nodes) { sb.Append(ind).Append(n.name).Append("\n" + ind + "{\n"); n.Write(sb, ind + "\t"); sb.Append(ind).Append("}\n"); }
     }
 }

@@ -22,7 +22,7 @@
 //   SetWarp(index, mode)                TimeWarp rate; Mass(part) / Cost(part): config value plus module modifiers
 //   AddModel(url, prefab) / AddAudioClip(url, clip)  GameDatabase entries
 //   FailEVASpawn (spawnEVA returns null while set), Messages (screen messages posted), InternalRotation (internal-space
-//   frame to part frame), BoxMesh(center, size), FindDeep(transform, name)
+//   frame to part frame), BoxMesh(center, size)
 // The world: flat ground at y = 0 (a layer-15 collider), gravity 9.81 down; each physics step a body at the ground is set
 // on it and stopped, and its vessel is LANDED; packed vessels go off rails after 10 steps.
 using System;
@@ -71,14 +71,14 @@ public static class KSPHost
         Engine.Reset();
         string root = Path.GetFullPath(gameRoot).TrimEnd('/', '\\') + "/";
         KSPUtil.ApplicationRootPath = root;
-        foreach (var a in plugins ?? new Assembly[0]) AddAssembly(a, a.IsDynamic ? "" : a.Location);
+        foreach (var a in plugins ?? new Assembly[0]) AddAssembly(a);
         string gd = root + "GameData";
         if (!Directory.Exists(gd)) return;
         var dlls = Directory.GetFiles(gd, "*.dll", SearchOption.AllDirectories);
         Array.Sort(dlls, StringComparer.Ordinal);
         foreach (var path in dlls)
         {
-            try { AddAssembly(LoadDll(path), path); }
+            try { AddAssembly(LoadDll(path)); }
             catch (Exception e) { Debug.LogError("[AssemblyLoader] " + path + ": " + e.Message); }
         }
         var cfgs = Directory.GetFiles(gd, "*.cfg", SearchOption.AllDirectories);
@@ -98,11 +98,11 @@ public static class KSPHost
         catch (Exception) { return Assembly.LoadFrom(path); }
     }
 
-    static void AddAssembly(Assembly a, string path)
+    static void AddAssembly(Assembly a)
     {
         string name = a.GetName().Name;
         if (AssemblyLoader.loadedAssemblies.Exists(l => l.name == name)) return;
-        AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly { name = name, assembly = a, path = path });
+        AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly { name = name, assembly = a });
     }
 
     static IEnumerable<Type> Types(Assembly a)
@@ -259,7 +259,6 @@ public static class KSPHost
         if (parent)
         {
             part.parent = parent;
-            parent.children.Add(part);
             part.transform.SetParent(parent.transform, true);
         }
         ship.parts.Add(part);
@@ -383,7 +382,7 @@ public static class KSPHost
     }
 
     // ---- helpers
-    public static Transform FindDeep(Transform t, string name)
+    internal static Transform FindDeep(Transform t, string name)
     {
         if (t == null) return null;
         if (t.name == name) return t;

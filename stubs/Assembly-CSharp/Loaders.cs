@@ -63,7 +63,7 @@ public static class AssemblyLoader
 {
     public class LoadedAssembly
     {
-        public string name, path;
+        public string name;
         public Assembly assembly;
     }
     public static readonly List<LoadedAssembly> loadedAssemblies = new List<LoadedAssembly>();

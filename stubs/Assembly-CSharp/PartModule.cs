@@ -126,12 +126,11 @@ public class BaseEvent
     public string name, guiName, groupName, groupDisplayName;
     public bool active, guiActive, guiActiveEditor, guiActiveUncommand, guiActiveUnfocused, externalToEVAOnly;
     public float unfocusedRange;
-    public BaseEventList listParent;
     readonly BaseEventDelegate onEvent;
 
     public BaseEvent(BaseEventList baseParentList, string name, BaseEventDelegate baseActionDelegate, KSPEvent actionAttr)
     {
-        listParent = baseParentList; this.name = name; onEvent = baseActionDelegate;
+        this.name = name; onEvent = baseActionDelegate;
         var a = actionAttr ?? new KSPEvent();
         guiName = a.guiName ?? name; groupName = a.groupName; groupDisplayName = a.groupDisplayName;
         active = a.active; guiActive = a.guiActive; guiActiveEditor = a.guiActiveEditor; guiActiveUncommand = a.guiActiveUncommand;

@@ -10,7 +10,6 @@ public class Part : MonoBehaviour
     public Vessel vessel;
     public Rigidbody rb;              // in flight every part of a vessel shares its root's body
     public Part parent;
-    public List<Part> children = new List<Part>();
     public List<PartModule> Modules = new List<PartModule>();
     BaseEventList events;
     public BaseEventList Events { get { if (events == null || events.part != this) events = new BaseEventList { part = this }; return events; } }
@@ -134,7 +133,7 @@ public static class HighLogic
     public static bool LoadedSceneIsFlight => LoadedScene == GameScenes.FLIGHT;
 }
 
-public class FlightState { public List<ProtoVessel> protoVessels = new List<ProtoVessel>(); }
+public class FlightState { }
 
 public class Game
 {
@@ -180,8 +179,7 @@ public class Game
         Vessel.Situations sit;
         if (Enum.TryParse(node.GetValue("sit") ?? "", out sit)) v.situation = sit;
         v.Landed = node.GetValue("landed") == "True";
-        var proto = new ProtoVessel { vesselRef = v, vesselNode = node };
-        flightState.protoVessels.Add(proto);
+        var proto = new ProtoVessel { vesselRef = v };
         foreach (var p in parts) KSPHost.StartModules(p, PartModule.StartState.Flying);
         return proto;
     }
@@ -199,7 +197,6 @@ public class Game
 public class ProtoVessel
 {
     public Vessel vesselRef;
-    public ConfigNode vesselNode;     // the node it was made from
 
     // A copy of the part's config (its values, RESOURCE and MODULE nodes) with uid = flightId and the crew's names.
     public static ConfigNode CreatePartNode(string partName, uint flightId, params ProtoCrewMember[] crew)

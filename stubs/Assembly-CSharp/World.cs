@@ -55,11 +55,10 @@ public class Krakensbane : MonoBehaviour { public static Vector3d GetFrameVeloci
 // State vectors only (the mod swaps axes xzy); positions run on in a straight line from the epoch.
 public class Orbit
 {
-    public CelestialBody referenceBody;
     internal Vector3d pos, vel;
     internal double epoch;
     public void UpdateFromStateVectors(Vector3d pos, Vector3d vel, CelestialBody refBody, double UT)
-    { this.pos = pos; this.vel = vel; referenceBody = refBody; epoch = UT; }
+    { this.pos = pos; this.vel = vel; epoch = UT; }
     public Vector3d getRelativePositionAtUT(double UT) => pos + vel * (UT - epoch);
     public Vector3d getOrbitalVelocityAtUT(double UT) => vel;
 }

@@ -104,7 +104,7 @@ namespace EjectionSeats.Tests
                 var inverse = Quaternion.Inverse(KSPHost.InternalRotation);
                 foreach (var eva in new[] { Eva("Jebediah Kerman"), Eva("Bill Kerman") })
                 {
-                    var seat = KSPHost.FindDeep(eva.transform, "EjectionSeat_modern");
+                    var seat = CockpitAnalyzer.FindDeep(eva.transform, "EjectionSeat_modern");
                     Vector3 kerbalInside = inverse * part.transform.InverseTransformPoint(eva.transform.position);
                     Vector3 seatInside = inverse * part.transform.InverseTransformPoint(seat.position);
                     var mirror = mirrors.Single(x => (x.transform.Find("kerbal").position - kerbalInside).magnitude < 0.01f);

@@ -12,7 +12,7 @@ namespace EjectionSeats.Tests
         internal static void Settings(string body) => TestGame.Write("GameData/EjectionSeats/Settings.cfg", "EJECTION_SEAT_SETTINGS\n{\n" + body + "\n}\n");
         internal static Vessel Eva(string name) => FlightGlobals.VesselsLoaded.FirstOrDefault(v => v.isEVA && v.vesselName == name);
         static Vessel SeatVessel(string crew) => FlightGlobals.VesselsLoaded.FirstOrDefault(v => v.vesselName == crew + "'s Ejection Seat");
-        internal static MeshFilter Piece(Part p, string name) => KSPHost.FindDeep(p.transform, name).GetComponent<MeshFilter>();
+        internal static MeshFilter Piece(Part p, string name) => CockpitAnalyzer.FindDeep(p.transform, name).GetComponent<MeshFilter>();
 
         internal static float Area(Mesh m)
         {
@@ -66,7 +66,7 @@ namespace EjectionSeats.Tests
             Assert.True(Engine.RunUntil(() => jebRun.Phase == "freefall", 4f));
             Engine.RunFrame();
             Assert.NotNull(SeatVessel(Jeb));
-            Assert.Null(KSPHost.FindDeep(jeb.transform, "EjectionSeat_modern"));
+            Assert.Null(CockpitAnalyzer.FindDeep(jeb.transform, "EjectionSeat_modern"));
             Assert.True(Engine.RunUntil(() => billRun.Phase == "chute" && Engine.Live<ChuteRig>().Count == 2, 5f));
             Assert.True(Engine.RunUntil(() => Engine.Live<ChuteRig>().All(c => c.OpenFraction >= 0.99f), 15f));
             Engine.Run(3f);
@@ -159,7 +159,7 @@ namespace EjectionSeats.Tests
             var seatPart = SeatVessel(Jeb).rootPart;
             var module = seatPart.FindModuleImplementing<ModuleEjectionSeatPart>();
             Assert.Equal("coldwar", module.seatVariant);
-            var visual = KSPHost.FindDeep(seatPart.transform, "EjectionSeat_coldwar");
+            var visual = CockpitAnalyzer.FindDeep(seatPart.transform, "EjectionSeat_coldwar");
             Assert.Same(seatPart.transform.Find("model"), visual.parent);
             Assert.False(visual.gameObject.activeSelf);
             Assert.True(SeatPartHandoff.IsPending(seatPart.flightID));
