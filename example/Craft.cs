@@ -28,7 +28,8 @@ public static class Craft
         return Cockpit;
     }
 
-    static GameObject Piece(Transform parent, string name, Vector3 center, Vector3 size, string shader)
+    // A box mesh piece with a material of the given shader under parent (the tests make their parts with it too).
+    public static GameObject Piece(Transform parent, string name, Vector3 center, Vector3 size, string shader)
     {
         var go = new GameObject(name);
         go.transform.SetParent(parent, false);

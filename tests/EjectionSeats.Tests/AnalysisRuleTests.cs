@@ -10,18 +10,8 @@ namespace EjectionSeats.Tests
         static Part Hull(string name, Vector3 size, int crew = 1)
         {
             var p = KSPHost.MakePart(name, name, 1f, 100f, crew);
-            Piece(p.transform.Find("model"), "hull", Vector3.zero, size, "KSP/Diffuse").gameObject.AddComponent<BoxCollider>().size = size;
+            Craft.Piece(p.transform.Find("model"), "hull", Vector3.zero, size, "KSP/Diffuse").AddComponent<BoxCollider>().size = size;
             return p;
-        }
-
-        static MeshRenderer Piece(Transform parent, string name, Vector3 center, Vector3 size, string shader)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent, false);
-            go.AddComponent<MeshFilter>().sharedMesh = KSPHost.BoxMesh(center, size);
-            var r = go.AddComponent<MeshRenderer>();
-            r.sharedMaterial = new Material(Shader.Find(shader));
-            return r;
         }
 
         static EjectionPlan Analyze(Part p, float yaw = 0f, EjectionSettings s = null) => CockpitAnalyzer.Analyze(p, 0f, yaw, s ?? new EjectionSettings());
@@ -154,7 +144,7 @@ namespace EjectionSeats.Tests
             var p = Hull("testPart", new Vector3(2f, 0.6f, 2f));
             var parent = p.transform.Find("model");
             foreach (var n in parents) { var g = new GameObject(n).transform; g.SetParent(parent, false); parent = g; }
-            var r = Piece(parent, name, Vector3.zero, size ?? new Vector3(0.8f, 0.3f, 0.8f), shader);
+            var r = Craft.Piece(parent, name, Vector3.zero, size ?? new Vector3(0.8f, 0.3f, 0.8f), shader).GetComponent<MeshRenderer>();
             r.transform.localPosition = at ?? new Vector3(0f, 0.55f, 0f);
             r.sharedMaterial.name = material;
             r.sharedMaterial.renderQueue = queue;
@@ -201,16 +191,6 @@ namespace EjectionSeats.Tests
             return mf;
         }
 
-        // Area of the mesh's triangles whose centroid passes the filter.
-        static float Area(Mesh m, System.Func<Vector3, bool> where = null)
-        {
-            var v = m.vertices; var t = m.triangles; float a = 0f;
-            for (int i = 0; i < t.Length; i += 3)
-                if (where == null || where((v[t[i]] + v[t[i + 1]] + v[t[i + 2]]) / 3f))
-                    a += Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]).magnitude * 0.5f;
-            return a;
-        }
-
         [Fact]
         public void TheHullCutRemovesTheFacesInsideAColumnIntoPanelsAndKeepsTheRest()
         {
@@ -220,12 +200,12 @@ namespace EjectionSeats.Tests
             int removed = HullCutter.Cut(mf, new List<HullCutter.Column> { Up(0.3f) }, 0.1f, debris);
             Assert.True(removed > 0);
             float hole = Mathf.PI * 0.09f;
-            Assert.InRange(Area(mf.sharedMesh, c => c.y > 0.99f), 4f - hole - 0.06f, 4f - hole + 0.06f);
-            Assert.InRange(Area(mf.sharedMesh, c => c.y < 0.99f), 19.999f, 20.001f);
-            Assert.Equal(0f, Area(mf.sharedMesh, c => c.y > 0.99f && new Vector2(c.x, c.z).magnitude < 0.25f));
+            Assert.InRange(TestGame.Area(mf.sharedMesh, c => c.y > 0.99f), 4f - hole - 0.06f, 4f - hole + 0.06f);
+            Assert.InRange(TestGame.Area(mf.sharedMesh, c => c.y < 0.99f), 19.999f, 20.001f);
+            Assert.Equal(0f, TestGame.Area(mf.sharedMesh, c => c.y > 0.99f && new Vector2(c.x, c.z).magnitude < 0.25f));
             var panel = debris.Find("box_panel").GetComponent<MeshFilter>().sharedMesh;
             Assert.Equal(removed * 3, panel.triangles.Length);
-            Assert.InRange(Area(panel), hole - 0.06f, hole + 0.06f);
+            Assert.InRange(TestGame.Area(panel), hole - 0.06f, hole + 0.06f);
         }
 
         [Fact]
@@ -234,10 +214,10 @@ namespace EjectionSeats.Tests
             TestGame.Boot();
             var mf = Box();
             HullCutter.Cut(mf, new List<HullCutter.Column> { Up(1.5f) }, 0.25f, null);
-            Assert.Equal(20f, Area(mf.sharedMesh), 2);
+            Assert.Equal(20f, TestGame.Area(mf.sharedMesh), 2);
             mf = Box();
             HullCutter.Cut(mf, new List<HullCutter.Column> { Up(1.5f, minFacing: 0f) }, 0.25f, null);
-            Assert.Equal(16f, Area(mf.sharedMesh), 2);
+            Assert.Equal(16f, TestGame.Area(mf.sharedMesh), 2);
         }
 
         [Fact]

@@ -37,7 +37,7 @@ namespace EjectionSeats.Tests
             Engine.Run(0.1f);
             Assert.Same(mesh, hull.sharedMesh);
             Engine.Run(0.3f);
-            Assert.True(Area(hull.sharedMesh) < Area(mesh) - 0.3f);
+            Assert.True(TestGame.Area(hull.sharedMesh) < TestGame.Area(mesh) - 0.3f);
             Assert.False(Piece(m.part, "canopy").GetComponent<MeshRenderer>().enabled);
             Assert.Equal("EjectionSeat_Interior", InteriorCopy(m.part).name);
             Assert.DoesNotContain(Engine.Live<Rigidbody>(), r => r.name == "EjectionSeat_Canopy");

@@ -14,13 +14,6 @@ namespace EjectionSeats.Tests
         static Vessel SeatVessel(string crew) => FlightGlobals.VesselsLoaded.FirstOrDefault(v => v.vesselName == crew + "'s Ejection Seat");
         internal static MeshFilter Piece(Part p, string name) => CockpitAnalyzer.FindDeep(p.transform, name).GetComponent<MeshFilter>();
 
-        internal static float Area(Mesh m)
-        {
-            Vector3[] v = m.vertices; int[] t = m.triangles; float a = 0f;
-            for (int i = 0; i + 2 < t.Length; i += 3) a += Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]).magnitude / 2f;
-            return a;
-        }
-
         [Fact]
         public void ArmedStatusFollowsTheCrewLeavingTheCockpit()
         {
@@ -43,7 +36,7 @@ namespace EjectionSeats.Tests
             var m = TestGame.Flight();
             var part = m.part;
             var hull = Piece(part, "hull");
-            float hullArea = Area(hull.sharedMesh);
+            float hullArea = TestGame.Area(hull.sharedMesh);
             Assert.True(KSPHost.PressEvent(m, "EjectEvent"));
             Engine.Run(0.1f);
 
@@ -86,7 +79,7 @@ namespace EjectionSeats.Tests
             Assert.True(m.expended);
             Assert.Equal("Expended", m.status);
             Assert.False(KSPHost.PressEvent(m, "EjectEvent"));
-            Assert.True(Area(hull.sharedMesh) < hullArea - 0.3f);
+            Assert.True(TestGame.Area(hull.sharedMesh) < hullArea - 0.3f);
         }
 
         [Fact]

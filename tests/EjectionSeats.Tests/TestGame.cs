@@ -34,6 +34,16 @@ namespace EjectionSeats.Tests
             File.WriteAllText(path, text);
         }
 
+        // Area of the mesh's triangles whose centroid passes the filter (all of them without one).
+        public static float Area(Mesh m, Func<Vector3, bool> where = null)
+        {
+            var v = m.vertices; var t = m.triangles; float a = 0f;
+            for (int i = 0; i + 2 < t.Length; i += 3)
+                if (where == null || where((v[t[i]] + v[t[i + 1]] + v[t[i + 2]]) / 3f))
+                    a += Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]).magnitude * 0.5f;
+            return a;
+        }
+
         // The example's craft in the editor, seats installed (crew: two kerbals unless given; an empty list for none).
         public static ModuleEjectionSeat Editor(string[] crew = null)
         {
