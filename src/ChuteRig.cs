@@ -244,8 +244,8 @@ namespace EjectionSeats
             // Example, openTime 5: swell ends at 0.4 s, burst at 0.4 + 0.85 = 1.25 s, semi at 1.25
             // + 2.25 = 3.5 s, full at 5 s.
             float swellEnd = minOpen * 0.08f, burstEnd = minOpen * 0.17f;
-            // semiFraction is clamped to 0.05–0.8 of openTime.
-            float semiEnd = swellEnd + burstEnd + minOpen * Mathf.Clamp(semiFraction, 0.05f, 0.8f);
+            // semiFraction is clamped to 0.05–0.75 of openTime, so semiEnd never passes minOpen.
+            float semiEnd = swellEnd + burstEnd + minOpen * Mathf.Clamp(semiFraction, 0.05f, 0.75f);
 
             float sx, sy;
             if (t < swellEnd)

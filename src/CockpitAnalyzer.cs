@@ -398,7 +398,7 @@ namespace EjectionSeats
                 if (intersects) score += 3;
                 if (inForward) score += 2;
 
-                Vector3 s2 = part.transform.InverseTransformVector(b.size);
+                Vector3 s2 = HullCutter.TransformBounds(part.transform.worldToLocalMatrix * mf.transform.localToWorldMatrix, mf.sharedMesh.bounds).size;
                 float vol = Mathf.Abs(s2.x * s2.y * s2.z);
                 // A mesh over 55% of the part's volume is barred unless a strong word matched.
                 if (vol > selfVol * 0.55f && !strong) score = -100;

@@ -66,7 +66,7 @@ namespace EjectionSeats
             return false;
         }
 
-        // world AABB of an arbitrary mesh-renderer bounds placed in a given space
+        // axis-aligned box, in the space m maps into, around an arbitrary bounds placed by m
         public static Bounds TransformBounds(Matrix4x4 m, Bounds b)
         {
             Bounds r = new Bounds(m.MultiplyPoint3x4(b.center), Vector3.zero);
@@ -233,7 +233,7 @@ namespace EjectionSeats
 
             // When no face falls in a hole, the original shared mesh stays assigned.
             if (kept == 0) return 0;
-            Mesh nm = BuildMesh(src.name + "_cut", keep, keepIdx, hasN, hasT, hasUV, hasUV2, hasC, null, Matrix4x4.identity);
+            Mesh nm = BuildMesh(src.name + "_cut", keep, keepIdx, hasN, hasT, hasUV, hasUV2, hasC, null, Matrix4x4.identity, src);
             mf.sharedMesh = nm;
 
             if (debrisRoot != null && holePoints.Count > 0)
@@ -241,7 +241,7 @@ namespace EjectionSeats
                 // The panel is a child with identity local transform, so the vertices carry the
                 // full placement. Each face stays where it was in column space.
                 Matrix4x4 toDebris = debrisRoot.worldToLocalMatrix * m;
-                Mesh pm = BuildMesh(src.name + "_panel", holePoints, holeIdx, hasN, hasT, hasUV, hasUV2, hasC, toDebris, toDebris);
+                Mesh pm = BuildMesh(src.name + "_panel", holePoints, holeIdx, hasN, hasT, hasUV, hasUV2, hasC, toDebris, toDebris, src);
                 GameObject panel = new GameObject(mf.name + "_panel");
                 panel.transform.SetParent(debrisRoot, false);
                 panel.AddComponent<MeshFilter>().sharedMesh = pm;
@@ -263,9 +263,10 @@ namespace EjectionSeats
             to.SetPropertyBlock(pb);
         }
 
-        // xf/xfDir position and orientation the new parts; null keeps the source space
+        // xf/xfDir position and orientation the new parts; null keeps the source space. Each
+        // submesh keeps the topology it has in topo.
         static Mesh BuildMesh(string name, List<Vx> v, List<int>[] subs, bool hasN, bool hasT,
-            bool hasUV, bool hasUV2, bool hasC, Matrix4x4? xf, Matrix4x4 xfDir)
+            bool hasUV, bool hasUV2, bool hasC, Matrix4x4? xf, Matrix4x4 xfDir, Mesh topo)
         {
             Mesh m = new Mesh(); m.name = name;
             // The 16-bit index format cannot address more than 65535 vertices.
@@ -296,7 +297,7 @@ namespace EjectionSeats
             if (hasUV2) m.SetUVs(1, uv2);
             if (hasC) m.SetColors(cv);
             m.subMeshCount = subs.Length;
-            for (int s = 0; s < subs.Length; s++) m.SetTriangles(subs[s], s);
+            for (int s = 0; s < subs.Length; s++) m.SetIndices(subs[s], topo.GetTopology(s), s);
             // Without source normals, the default up normals were never written, so lighting needs
             // computed ones.
             if (!hasN) m.RecalculateNormals();

@@ -332,9 +332,9 @@ namespace EjectionSeats
             }
             var box = canopyRoot.AddComponent<BoxCollider>();
             box.center = canopyRoot.transform.InverseTransformPoint(combined.center);
-            box.size = canopyRoot.transform.InverseTransformVector(combined.size);
-            // A size converted into local space can come out negative, so each axis is made
-            // positive and given a floor of 0.05.
+            // The world box's own bounds in the canopy's local space, so a turned cockpit still
+            // gets a box around all of the debris; each axis is given a floor of 0.05.
+            box.size = HullCutter.TransformBounds(canopyRoot.transform.worldToLocalMatrix, combined).size;
             box.size = new Vector3(Mathf.Max(0.05f, Mathf.Abs(box.size.x)),
                                    Mathf.Max(0.05f, Mathf.Abs(box.size.y)),
                                    Mathf.Max(0.05f, Mathf.Abs(box.size.z)));

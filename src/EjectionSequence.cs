@@ -227,8 +227,10 @@ namespace EjectionSeats
                 yield return new WaitForFixedUpdate();
             }
             // Only a missing kerbal stops the run; otherwise it goes on once the wait ends, ready
-            // or not.
+            // or not. A kerbal still without a rigidbody cannot be flown, so they are shown again
+            // and the sequence is removed.
             if (eva == null) yield break;
+            if (eva.part.rb == null) { foreach (var r in hidden) if (r != null) r.enabled = true; Destroy(this); yield break; }
 
             rb = eva.part.rb;
             IgnoreVessel(true);

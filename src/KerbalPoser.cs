@@ -51,8 +51,8 @@ namespace EjectionSeats
             Transform t2;
             if (armL != null && map.TryGetValue("bn_l_mid_a01", out t2)) armL.tip = t2;
             if (armR != null && map.TryGetValue("bn_r_mid_a01", out t2)) armR.tip = t2;
-            if (armL != null) { armL.side = 1f; if (map.TryGetValue("bn_l_thumb_a01", out t2)) armL.thumb = t2; }
-            if (armR != null) { armR.side = -1f; if (map.TryGetValue("bn_r_thumb_a01", out t2)) armR.thumb = t2; }
+            if (armL != null) { armL.side = -1f; if (map.TryGetValue("bn_l_thumb_a01", out t2)) armL.thumb = t2; }
+            if (armR != null) { armR.side = 1f; if (map.TryGetValue("bn_r_thumb_a01", out t2)) armR.thumb = t2; }
             legL = MakeLimb(map, "bn_l_hip01", "bn_l_knee_a01", "bn_l_foot01");
             legR = MakeLimb(map, "bn_r_hip01", "bn_r_knee_a01", "bn_r_foot01");
             map.TryGetValue("bn_spD01", out spine);
@@ -139,7 +139,7 @@ namespace EjectionSeats
             if (l.thumb == null) return;
             Vector3 f = (l.tip.position - l.end.position).normalized;
             Vector3 cur = Vector3.ProjectOnPlane(l.thumb.position - l.end.position, f);
-            // (0.6, 0, 0.8) is unit length. Its sign comes from side: +1 for the left arm, -1 for
+            // (0.6, 0, 0.8) is unit length. Its sign comes from side: -1 for the left arm, +1 for
             // the right.
             Vector3 want = Vector3.ProjectOnPlane(KD(0.6f * l.side, 0f, 0.8f), f);
             if (cur.sqrMagnitude < 1e-10f || want.sqrMagnitude < 1e-10f) return;

@@ -194,7 +194,7 @@ namespace EjectionSeats
             for (int i = 0; i < sides; i++)
             {
                 Vector3 mid = (verts[ia[i]] + verts[ib[i + 1]]) * 0.5f;
-                Vector3 rn = mid - (a + b) * 0.5f;
+                Vector3 rn = mid - (a + b) * (0.5f * scale);
                 rn -= d * Vector3.Dot(rn, d);
                 Quad(ia[i], ia[i + 1], ib[i + 1], ib[i], rn);
             }

@@ -445,6 +445,7 @@ namespace EjectionSeats
                     if (k.helmetTransform != null && k.showHelmet) continue;
                     // The seat's own crew entry takes precedence over the kerbal's.
                     ProtoCrewMember proto = seat.crew ?? k.protoCrewMember;
+                    if (helmetTried.Contains(proto.name)) continue;
                     // The name is recorded before the attempt, so a respawn that throws or yields
                     // no helmet is not retried for this interior.
                     helmetTried.Add(proto.name);

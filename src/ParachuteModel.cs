@@ -458,6 +458,8 @@ namespace EjectionSeats
                         // A renderer with no materials gets plain white.
                         subMats.Add(r.sharedMaterials.Length > 0 ? r.sharedMaterials[Mathf.Min(s, r.sharedMaterials.Length - 1)] : MatLib.Solid(Color.white, 0.1f));
                     }
+                    // The baked mesh was only a copy to read from.
+                    if (sk != null) Object.Destroy(m);
                 }
                 if (verts.Count == 0) { cache[donorPart] = null; return null; }
 

@@ -98,7 +98,8 @@ namespace EjectionSeats
         {
             // Each call returns a fresh instance, so cfg overrides never touch another caller's
             // config.
-            var c = Defaults(v, s);
+            // A null variant takes the first entry's defaults, as SeatRocketFX does.
+            var c = Defaults(v ?? SeatVariant.All[0], s);
             Reload();
             if (v != null)
             {

@@ -465,9 +465,9 @@ namespace EjectionSeats
                 SidePlate(kit, FRAME, 0.178f, 0.018f, V2(0.200f, -0.200f), V2(0.340f, -0.255f), V2(0.405f, -0.170f), V2(0.335f, -0.075f), V2(0.250f, -0.060f));
 
             kit.Slot = DECAL;
-            // The decal takes the flange's -20 degree tilt and sits 0.0098 forward of the flange's
-            // centre, just past its 0.008 half thickness.
-            kit.Decal(new Vector3(0f, -0.145f, 0.2548f), Quaternion.AngleAxis(-20f, Vector3.right), 0.12f, 0.042f);
+            // The decal takes the flange's -20 degree tilt and sits 0.0098 along the flange's
+            // normal from its centre, just past its 0.008 half thickness.
+            kit.Decal(new Vector3(0f, -0.135f, 0.245f) + Quaternion.AngleAxis(-20f, Vector3.right) * new Vector3(0f, -0.0128f, 0.0098f), Quaternion.AngleAxis(-20f, Vector3.right), 0.12f, 0.042f);
 
             // Two motors, one each side, firing backward and outward.
             for (int side = -1; side <= 1; side += 2)

@@ -12,6 +12,7 @@ namespace UnityEngine
         Vector2[] uv0 = new Vector2[0], uv1 = new Vector2[0];
         Color[] cols = new Color[0];
         List<int[]> subs = new List<int[]> { new int[0] };
+        List<MeshTopology> topos = new List<MeshTopology> { MeshTopology.Triangles };
 
         public Bounds bounds { get; set; }
         public IndexFormat indexFormat { get; set; }
@@ -34,13 +35,17 @@ namespace UnityEngine
         public int[] triangles
         {
             get { var all = new List<int>(); foreach (var s in subs) all.AddRange(s); return all.ToArray(); }
-            set { subs = new List<int[]> { Copy(value) }; RecalculateBounds(); }
+            set { subs = new List<int[]> { Copy(value) }; topos = new List<MeshTopology> { MeshTopology.Triangles }; RecalculateBounds(); }
         }
 
         public int subMeshCount
         {
             get { return subs.Count; }
-            set { while (subs.Count > Math.Max(0, value)) subs.RemoveAt(subs.Count - 1); while (subs.Count < value) subs.Add(new int[0]); }
+            set
+            {
+                while (subs.Count > Math.Max(0, value)) { subs.RemoveAt(subs.Count - 1); topos.RemoveAt(topos.Count - 1); }
+                while (subs.Count < value) { subs.Add(new int[0]); topos.Add(MeshTopology.Triangles); }
+            }
         }
 
         public void SetVertices(List<Vector3> v) { verts = v.ToArray(); }
@@ -53,15 +58,17 @@ namespace UnityEngine
             else if (channel == 1) uv1 = uvs.ToArray();
             else throw new ArgumentOutOfRangeException(nameof(channel), "stand-in keeps UV channels 0 and 1 only");
         }
-        public void SetTriangles(List<int> tris, int submesh)
+        public void SetTriangles(List<int> tris, int submesh) => SetIndices(tris, MeshTopology.Triangles, submesh);
+        public void SetIndices(List<int> indices, MeshTopology topology, int submesh)
         {
-            if (submesh < 0 || submesh >= subs.Count) throw new IndexOutOfRangeException("Failed setting triangles. Submesh index is out of bounds.");
-            subs[submesh] = tris.ToArray();
+            if (submesh < 0 || submesh >= subs.Count) throw new IndexOutOfRangeException("Failed setting indices. Submesh index is out of bounds.");
+            subs[submesh] = indices.ToArray();
+            topos[submesh] = topology;
             RecalculateBounds();
         }
         public int[] GetTriangles(int submesh) => Copy(subs[submesh]);
         public int[] GetIndices(int submesh) => Copy(subs[submesh]);
-        public MeshTopology GetTopology(int submesh) { if (submesh < 0 || submesh >= subs.Count) throw new IndexOutOfRangeException(); return MeshTopology.Triangles; }
+        public MeshTopology GetTopology(int submesh) { if (submesh < 0 || submesh >= subs.Count) throw new IndexOutOfRangeException(); return topos[submesh]; }
         public void UploadMeshData(bool markNoLongerReadable) { }
 
         public void RecalculateBounds()

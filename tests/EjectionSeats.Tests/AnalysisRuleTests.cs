@@ -139,9 +139,10 @@ namespace EjectionSeats.Tests
 
         // One candidate mesh above a single seat in a flat hull; whether the scoring takes it as the canopy.
         static bool IsCanopy(string name, string shader = "KSP/Diffuse", string material = "", int queue = -1, float yaw = 0f,
-            Vector3? at = null, Vector3? size = null, params string[] parents)
+            Vector3? at = null, Vector3? size = null, Quaternion? turn = null, params string[] parents)
         {
             var p = Hull("testPart", new Vector3(2f, 0.6f, 2f));
+            p.transform.rotation = turn ?? Quaternion.identity;
             var parent = p.transform.Find("model");
             foreach (var n in parents) { var g = new GameObject(n).transform; g.SetParent(parent, false); parent = g; }
             var r = Craft.Piece(parent, name, Vector3.zero, size ?? new Vector3(0.8f, 0.3f, 0.8f), shader).GetComponent<MeshRenderer>();
@@ -176,6 +177,7 @@ namespace EjectionSeats.Tests
             Assert.True(IsCanopy("window", "KSP/Alpha/Translucent", yaw: 60f, at: side, size: new Vector3(0.6f, 0.3f, 0.6f)));
             var big = new Vector3(2f, 1f, 2f);
             Assert.False(IsCanopy("windowBig", "KSP/Alpha/Translucent", at: new Vector3(0f, 0.5f, 0f), size: big));
+            Assert.False(IsCanopy("windowBig", "KSP/Alpha/Translucent", at: new Vector3(0f, 0.5f, 0f), size: big, turn: Quaternion.Euler(0f, 45f, 0f)));
             Assert.True(IsCanopy("canopyBig", "KSP/Alpha/Translucent", at: new Vector3(0f, 0.5f, 0f), size: big));
         }
 

@@ -60,6 +60,13 @@ namespace EjectionSeats.Tests
             Assert.True(helmetless == null && bill != null && bill.helmetTransform != null);
             Engine.Run(2f);
             Assert.Same(bill, seats[1].kerbalRef);
+            // Bill had his one try; a new helmet-less Jeb gets his own, and Bill is left alone.
+            bill.showHelmet = false;
+            var jeb = seats[0].kerbalRef;
+            jeb.showHelmet = false;
+            Engine.Run(1f);
+            Assert.True(jeb == null && seats[0].kerbalRef.showHelmet);
+            Assert.Same(bill, seats[1].kerbalRef);
 
             var copy = InteriorCopy(part);
             var mirrors = Engine.Live<KerbalMirror>();

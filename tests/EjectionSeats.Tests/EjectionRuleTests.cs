@@ -99,6 +99,21 @@ namespace EjectionSeats.Tests
         }
 
         [Fact]
+        public void AKerbalStillWithoutARigidbodyAfterTheWaitIsShownAgainAndLeftToTheGame()
+        {
+            TestGame.Boot();
+            var m = TestGame.Flight(new[] { "Jebediah Kerman" });
+            KSPHost.PressEvent(m, "EjectEvent");
+            Assert.True(Engine.RunUntil(() => Evas().Length == 1 && !Evas()[0].packed, 3f));
+            var kerbal = Evas()[0];
+            kerbal.rootPart.rb = null;
+            Engine.Run(6f);
+            Assert.Empty(Engine.Exceptions);
+            Assert.Null(kerbal.GetComponent<EjectionSequence>());
+            Assert.All(kerbal.GetComponentsInChildren<Renderer>(true), r => Assert.True(r.enabled));
+        }
+
+        [Fact]
         public void TheEvaChuteTypeDeploysTheKerbalsOwnChuteAndRestoresItsSettingsOnLanding()
         {
             TestGame.Boot();

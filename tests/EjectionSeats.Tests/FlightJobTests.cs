@@ -83,6 +83,25 @@ namespace EjectionSeats.Tests
         }
 
         [Fact]
+        public void ABankedCockpitsCanopyDebrisGetsABoxAroundAllOfIt()
+        {
+            TestGame.Boot();
+            var m = TestGame.Flight(new[] { Jeb });
+            m.part.rb.rotation = Quaternion.Euler(0f, 0f, 45f);
+            Assert.True(KSPHost.PressEvent(m, "EjectEvent"));
+            Engine.Run(0.1f);
+            var canopy = Engine.Live<Rigidbody>().Single(r => r.name == "EjectionSeat_Canopy").transform;
+            var box = canopy.GetComponent<BoxCollider>();
+            foreach (var mf in canopy.GetComponentsInChildren<MeshFilter>(true))
+                foreach (var v in mf.sharedMesh.vertices)
+                {
+                    var p = canopy.InverseTransformPoint(mf.transform.TransformPoint(v)) - box.center;
+                    Assert.True(Mathf.Abs(p.x) < box.size.x / 2f + 1e-3f && Mathf.Abs(p.y) < box.size.y / 2f + 1e-3f
+                        && Mathf.Abs(p.z) < box.size.z / 2f + 1e-3f, p.ToString("F3") + " outside " + box.size.ToString("F3"));
+                }
+        }
+
+        [Fact]
         public void EjectWithoutCrewOnlySaysSo()
         {
             TestGame.Boot();

@@ -29,6 +29,36 @@ namespace EjectionSeats.Tests
         }
 
         [Fact]
+        public void TheColdWarSeatsDecalSitsInFrontOfItsTiltedFlange()
+        {
+            TestGame.Boot();
+            var normal = Quaternion.AngleAxis(-20f, Vector3.right) * Vector3.forward;
+            foreach (var id in new[] { "coldwar", "mk7" })
+            {
+                var seat = SeatModel.Build(SeatVariant.Get(id), 1f, false).root;
+                var mesh = seat.GetComponent<MeshFilter>().sharedMesh;
+                var v = mesh.vertices;
+                foreach (int i in mesh.GetTriangles(6))
+                    Assert.InRange(Vector3.Dot(v[i] - new Vector3(0f, -0.135f, 0.245f), normal), 0.0085f, 0.011f);
+            }
+        }
+
+        [Fact]
+        public void AScaledCylinderAwayFromTheOriginFacesOutwardAllRound()
+        {
+            var kit = new MeshKit(1) { scale = 2f };
+            kit.Cylinder(new Vector3(5f, 0f, 0f), new Vector3(5f, 1f, 0f), 0.5f, 0.5f, 12, false, false);
+            var mesh = kit.Build("cylinder");
+            var v = mesh.vertices; var t = mesh.triangles;
+            for (int i = 0; i < t.Length; i += 3)
+            {
+                var c = (v[t[i]] + v[t[i + 1]] + v[t[i + 2]]) / 3f;
+                var face = Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]);
+                Assert.True(Vector3.Dot(face, new Vector3(c.x - 10f, 0f, c.z)) > 0f);
+            }
+        }
+
+        [Fact]
         public void PlumeValuesIgnoreCommentsAndBadNumbersKeepTheDefaults()
         {
             TestGame.Boot();
