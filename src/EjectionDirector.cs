@@ -331,13 +331,13 @@ namespace EjectionSeats
                 else combined.Encapsulate(r.bounds);
             }
             var box = canopyRoot.AddComponent<BoxCollider>();
-            box.center = canopyRoot.transform.InverseTransformPoint(combined.center);
             // The world box's own bounds in the canopy's local space, so a turned cockpit still
             // gets a box around all of the debris; each axis is given a floor of 0.05.
-            box.size = HullCutter.TransformBounds(canopyRoot.transform.worldToLocalMatrix, combined).size;
-            box.size = new Vector3(Mathf.Max(0.05f, Mathf.Abs(box.size.x)),
-                                   Mathf.Max(0.05f, Mathf.Abs(box.size.y)),
-                                   Mathf.Max(0.05f, Mathf.Abs(box.size.z)));
+            var local = HullCutter.TransformBounds(canopyRoot.transform.worldToLocalMatrix, combined);
+            box.center = local.center;
+            box.size = new Vector3(Mathf.Max(0.05f, local.size.x),
+                                   Mathf.Max(0.05f, local.size.y),
+                                   Mathf.Max(0.05f, local.size.z));
             foreach (var vc in vesselColliders)
                 if (vc != null) Physics.IgnoreCollision(box, vc, true);
 
