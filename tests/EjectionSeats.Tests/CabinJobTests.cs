@@ -7,7 +7,7 @@ using static EjectionSeats.Tests.FlightJobTests;
 
 namespace EjectionSeats.Tests
 {
-    // Flight jobs 12-14 of jobs.md: the cabin after reload, the cabin view, the window mirror.
+    // Flight: the cabin after reload, the cabin view, the window mirror.
     public class CabinJobTests
     {
         // The example's cockpit saved with its canopy blown, loaded again from that MODULE node and put on the ground.

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EjectionSeats.Tests
 {
-    // Issue 5: the ejection's effects (Burst, CanopyJettisonFX, SrbSmoke) and the free seat's drag area.
+    // The ejection's effects (Burst, CanopyJettisonFX, SrbSmoke) and the free seat's drag area.
     public class EffectTests
     {
         const string Jeb = "Jebediah Kerman";

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace EjectionSeats.Tests
 {
-    // Flight jobs 8-11 of jobs.md: armed status, the ejection, cutting the seat chute, the seat part.
+    // Flight: armed status, the ejection, cutting the seat chute, the seat part.
     public class FlightJobTests
     {
         const string Jeb = "Jebediah Kerman", Bill = "Bill Kerman";
