@@ -62,8 +62,8 @@ namespace EjectionSeats
             if (body == null) return;
 
             // gravity
-            Vector3 geeDir = FlightGlobals.getGeeForceAtPosition(worldPos, body);
-            rb.AddForce(geeDir, ForceMode.Acceleration);
+            Vector3 gee = FlightGlobals.getGeeForceAtPosition(worldPos, body);
+            rb.AddForce(gee, ForceMode.Acceleration);
 
             // atmospheric drag with explicit area
             if (body.atmosphere)

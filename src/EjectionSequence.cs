@@ -967,8 +967,8 @@ namespace EjectionSeats
             bool was = pose.enabled;
             float oldWeight = pose.weight, oldTime = pose.time;
             var saved = new List<KeyValuePair<AnimationState, float>>();
-            foreach (AnimationState y in anim)
-                if (y != pose && y.enabled) { saved.Add(new KeyValuePair<AnimationState, float>(y, y.weight)); y.weight = 0f; }
+            foreach (AnimationState st in anim)
+                if (st != pose && st.enabled) { saved.Add(new KeyValuePair<AnimationState, float>(st, st.weight)); st.weight = 0f; }
             try
             {
                 pose.enabled = true;
@@ -1149,13 +1149,13 @@ namespace EjectionSeats
             rbody.velocity = vel - fwd * 2.5f - up * 1.2f;
             rbody.angularVelocity = -right * 3.5f + UnityEngine.Random.insideUnitSphere * 0.8f;
             // hand the seat over together with everything it must not hit
-            var seatCols = new List<Collider>(vesselColliders);
-            seatCols.AddRange(eva.GetComponentsInChildren<Collider>(true));
-            SeatPartHandoff.Begin(seat, rbody, eva, variant != null ? variant.id : "modern", fuelLeft, seatCols);
+            var seatIgnore = new List<Collider>(vesselColliders);
+            seatIgnore.AddRange(eva.GetComponentsInChildren<Collider>(true));
+            SeatPartHandoff.Begin(seat, rbody, eva, variant != null ? variant.id : "modern", fuelLeft, seatIgnore);
             rb.interpolation = origInterp;                 // back to normal flight
             rb.velocity = vel + fwd * 1.4f + up * 0.6f;    // kick away from the seat
-            // Plus a random spin of up to 0.25 rad/s, the value of ReapplyEvery.
-            rb.angularVelocity = rb.angularVelocity + (-right * 0.3f) + UnityEngine.Random.insideUnitSphere * ReapplyEvery;
+            // Plus a random spin of up to 0.25 rad/s.
+            rb.angularVelocity = rb.angularVelocity + (-right * 0.3f) + UnityEngine.Random.insideUnitSphere * 0.25f;
             Burst.Smoke(seat.transform.position, -fwd, 10, 0.2f, 1.5f, 0.8f, new Color(0.8f, 0.8f, 0.8f, 0.6f));
             Burst.Sound(S.canopySound, transform.position, 0.35f);
             standIns.Add(seat); separatedAt = Time.time;

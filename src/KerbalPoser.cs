@@ -37,8 +37,7 @@ namespace EjectionSeats
         {
             if (eva == null) return null;
             // Reuses an existing poser, so repeated calls never stack components.
-            var p = eva.gameObject.GetComponent<KerbalPoser>() ?? eva.gameObject.AddComponent<KerbalPoser>();
-            return p;
+            return eva.gameObject.GetComponent<KerbalPoser>() ?? eva.gameObject.AddComponent<KerbalPoser>();
         }
 
         void Awake()
@@ -48,11 +47,11 @@ namespace EjectionSeats
                 if (!map.ContainsKey(t.name)) map[t.name] = t;
             armL = MakeLimb(map, "bn_l_arm01 1", "bn_l_elbow_a01", "bn_l_wrist01");
             armR = MakeLimb(map, "bn_r_arm01 1", "bn_r_elbow_a01", "bn_r_wrist01");
-            Transform t2;
-            if (armL != null && map.TryGetValue("bn_l_mid_a01", out t2)) armL.tip = t2;
-            if (armR != null && map.TryGetValue("bn_r_mid_a01", out t2)) armR.tip = t2;
-            if (armL != null) { armL.side = -1f; if (map.TryGetValue("bn_l_thumb_a01", out t2)) armL.thumb = t2; }
-            if (armR != null) { armR.side = 1f; if (map.TryGetValue("bn_r_thumb_a01", out t2)) armR.thumb = t2; }
+            Transform bone;
+            if (armL != null && map.TryGetValue("bn_l_mid_a01", out bone)) armL.tip = bone;
+            if (armR != null && map.TryGetValue("bn_r_mid_a01", out bone)) armR.tip = bone;
+            if (armL != null) { armL.side = -1f; if (map.TryGetValue("bn_l_thumb_a01", out bone)) armL.thumb = bone; }
+            if (armR != null) { armR.side = 1f; if (map.TryGetValue("bn_r_thumb_a01", out bone)) armR.thumb = bone; }
             legL = MakeLimb(map, "bn_l_hip01", "bn_l_knee_a01", "bn_l_foot01");
             legR = MakeLimb(map, "bn_r_hip01", "bn_r_knee_a01", "bn_r_foot01");
             map.TryGetValue("bn_spD01", out spine);

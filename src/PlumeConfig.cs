@@ -81,7 +81,7 @@ namespace EjectionSeats
         public static PlumeConfig Defaults(SeatVariant v, EjectionSettings s)
         {
             // sparkRate scales with flame length: a length of 1.5 gives 240.
-            var c = new PlumeConfig
+            return new PlumeConfig
             {
                 flameLength = v.flameLength,
                 flameWidth = v.flameWidth,
@@ -91,7 +91,6 @@ namespace EjectionSeats
                 sparkRate = Mathf.Round(160f * v.flameLength),
                 smokeLife = s.srbSmokeLifetime,
             };
-            return c;
         }
 
         public static PlumeConfig For(SeatVariant v, EjectionSettings s)
