@@ -95,7 +95,7 @@ namespace EjectionSeats
         public static Bounds LocalBounds(Part part)
         {
             Transform t = part.transform;
-            bool first = false;
+            bool seeded = false;
             Bounds b = new Bounds();
             foreach (MeshFilter mf in ModelFilters(part))
             {
@@ -108,11 +108,11 @@ namespace EjectionSeats
                     Vector3 lp = t.InverseTransformPoint(mf.transform.TransformPoint(corner));
                     // The first corner seeds the box so an empty Bounds does not pull the origin
                     // in.
-                    if (!first) { b = new Bounds(lp, Vector3.zero); first = true; }
+                    if (!seeded) { b = new Bounds(lp, Vector3.zero); seeded = true; }
                     else b.Encapsulate(lp);
                 }
             }
-            if (!first) b = new Bounds(Vector3.zero, Vector3.one);
+            if (!seeded) b = new Bounds(Vector3.zero, Vector3.one);
             return b;
         }
 
@@ -151,7 +151,7 @@ namespace EjectionSeats
         // Other ship parts hit along the path are recorded as obstructions.
         static float CastPath(Part part, HashSet<Part> ship, Vector3 start, Vector3 dir, List<string> obstructions)
         {
-            float min = 0.4f;
+            float exitDist = 0.4f;
             const float len = 25f, sweep = 0.22f;
             // The reference axis is kept away from dir so the cross products cannot vanish.
             Vector3 across = Mathf.Abs(Vector3.Dot(dir, Vector3.up)) > 0.9f ? Vector3.right : Vector3.up;
@@ -179,7 +179,7 @@ namespace EjectionSeats
                     if (hp == part)
                     {
                         // The cockpit's farthest hit from the seat sets the exit distance.
-                        min = Mathf.Max(min, d);
+                        exitDist = Mathf.Max(exitDist, d);
                         continue;
                     }
                     // Parts hit within 0.3 m of the seat are not obstructions.
@@ -189,7 +189,7 @@ namespace EjectionSeats
                     if (!obstructions.Contains(n)) obstructions.Add(n);
                 }
             }
-            return min;
+            return exitDist;
         }
 
         // ------------------------------------------------------------------
@@ -398,8 +398,8 @@ namespace EjectionSeats
                 if (intersects) score += 3;
                 if (inForward) score += 2;
 
-                Vector3 s2 = HullCutter.TransformBounds(part.transform.worldToLocalMatrix * mf.transform.localToWorldMatrix, mf.sharedMesh.bounds).size;
-                float vol = Mathf.Abs(s2.x * s2.y * s2.z);
+                Vector3 meshSize = HullCutter.TransformBounds(part.transform.worldToLocalMatrix * mf.transform.localToWorldMatrix, mf.sharedMesh.bounds).size;
+                float vol = Mathf.Abs(meshSize.x * meshSize.y * meshSize.z);
                 // A mesh over 55% of the part's volume is barred unless a strong word matched.
                 if (vol > selfVol * 0.55f && !strong) score = -100;
                 // A mesh that no exit path crosses is never taken as the canopy.

@@ -134,7 +134,7 @@ namespace EjectionSeats
             int subs = src.subMeshCount;
             List<int>[] keepIdx = new List<int>[subs];
             List<int>[] holeIdx = new List<int>[subs];
-            int kept = 0;
+            int removed = 0;
             float maxEdge2 = maxEdge * maxEdge;
 
             for (int s = 0; s < subs; s++)
@@ -154,10 +154,10 @@ namespace EjectionSeats
                     // point of the triangle lies within it of the centroid, so the near test
                     // cannot miss a triangle that reaches the column. Example: corners (0,0,0),
                     // (3,0,0), (0,3,0) give centroid (1,1,0) and sqrt(5) ≈ 2.24.
-                    float maxEdgeLen = Mathf.Sqrt(Mathf.Max((a0 - centroid).sqrMagnitude,
+                    float maxCornerDist = Mathf.Sqrt(Mathf.Max((a0 - centroid).sqrMagnitude,
                         Mathf.Max((a1 - centroid).sqrMagnitude, (a2 - centroid).sqrMagnitude)));
                     // nothing near the opening: stays as is, no refinement pass
-                    if (!NearColumn(cols, centroid, maxEdgeLen + 0.05f))
+                    if (!NearColumn(cols, centroid, maxCornerDist + 0.05f))
                     { keepIdx[s].Add(tris[t]); keepIdx[s].Add(tris[t + 1]); keepIdx[s].Add(tris[t + 2]); continue; }
                     Stack<KeyValuePair<Vx[], int>> work = new Stack<KeyValuePair<Vx[], int>>();
                     work.Push(new KeyValuePair<Vx[], int>(new Vx[] { vert(tris[t]), vert(tris[t + 1]), vert(tris[t + 2]) }, 0));
@@ -210,7 +210,7 @@ namespace EjectionSeats
                         {
                             // This counts faces removed from the hull. They are dropped entirely
                             // when debrisRoot is null.
-                            kept++;
+                            removed++;
                             if (debrisRoot != null)
                             {
                                 int h = holePoints.Count;
@@ -232,7 +232,7 @@ namespace EjectionSeats
             }
 
             // When no face falls in a hole, the original shared mesh stays assigned.
-            if (kept == 0) return 0;
+            if (removed == 0) return 0;
             Mesh nm = BuildMesh(src.name + "_cut", keep, keepIdx, hasN, hasT, hasUV, hasUV2, hasC, null, Matrix4x4.identity, src);
             mf.sharedMesh = nm;
 
@@ -249,7 +249,7 @@ namespace EjectionSeats
                 pr.sharedMaterials = r.sharedMaterials;
                 CopyLook(r, pr);
             }
-            return kept;
+            return removed;
         }
 
         // same shader and parameters as the walls, without the interior emissive (no self glow)
@@ -276,9 +276,8 @@ namespace EjectionSeats
             List<Vector4> tv = new List<Vector4>(v.Count);
             List<Vector2> uv = new List<Vector2>(v.Count), uv2 = new List<Vector2>(v.Count);
             List<Color> cv = new List<Color>(v.Count);
-            foreach (Vx raw in v)
+            foreach (Vx x in v)
             {
-                Vx x = raw;
                 if (xf.HasValue)
                 {
                     pv.Add(xf.Value.MultiplyPoint3x4(x.p));

@@ -189,8 +189,8 @@ namespace EjectionSeats
                     if (bone == null && t.name.ToLowerInvariant().Contains("pelvis")) bone = t;
                 }
                 if (bone == null) return false;
-                Matrix4x4 iRev = InteriorReveal.InternalToWorldMatrix(part, iva, S);
-                var pelvisWorld = iRev.MultiplyPoint3x4(bone.position);
+                Matrix4x4 toWorld = InteriorReveal.InternalToWorldMatrix(part, iva, S);
+                var pelvisWorld = toWorld.MultiplyPoint3x4(bone.position);
                 local = part.transform.InverseTransformPoint(pelvisWorld);
                 return true;
             }
@@ -225,9 +225,8 @@ namespace EjectionSeats
                 // Put the lender outside the hull, at growing distances along the eject
                 // direction, until spawnEVA returns a kerbal.
                 float[] tries = { pose.exitDistance + 0.6f, pose.exitDistance + 4f, 30f };
-                foreach (float d in tries)
+                foreach (float dist in tries)
                 {
-                    float dist = d;
                     lender.transform.position = pose.pos + pose.ejectDir * dist;
                     lender.transform.rotation = Quaternion.LookRotation(-pose.ejectDir, pose.fwd);
                     // The lender is unparented again after a failed try, so the next try positions
