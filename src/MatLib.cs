@@ -128,10 +128,10 @@ namespace EjectionSeats
                         int bx = x % 128, by = y % 128;
                         if (bx <= 1 || by <= 1) z -= 1f;                     // seams
                         int lx = x % 64, ly = y % 64;
-                        foreach (int bolt in new[] { 6, 58 })
-                            foreach (int by2 in new[] { 6, 58 })
+                        foreach (int boltX in new[] { 6, 58 })
+                            foreach (int boltY in new[] { 6, 58 })
                             {
-                                float d = Mathf.Sqrt((lx - bolt) * (lx - bolt) + (ly - by2) * (ly - by2));
+                                float d = Mathf.Sqrt((lx - boltX) * (lx - boltX) + (ly - boltY) * (ly - boltY));
                                 // Each bolt is a cosine dome of radius 3: height 1.2 at its
                                 // centre, falling to 0 at the rim. There are four per 64px cell.
                                 if (d < 3f) z += Mathf.Cos(d / 3f * Mathf.PI * 0.5f) * 1.2f;
@@ -181,13 +181,13 @@ namespace EjectionSeats
                                 for (int yy = 0; yy < cell; yy++)
                                     for (int xx = 0; xx < cell; xx++)
                                     {
-                                        int px2 = ox + li * (6 * cell) + c * cell + xx;
+                                        int pixX = ox + li * (6 * cell) + c * cell + xx;
                                         // Glyph row 0 is the top, but texture rows count up from
                                         // the bottom, so rows are flipped with 6 - r.
-                                        int py2 = oy + (6 - r) * cell + yy;
+                                        int pixY = oy + (6 - r) * cell + yy;
                                         // Keeps writes inside the texture if the offsets or the
                                         // cell size grow.
-                                        if (px2 < W && py2 < H) px[py2 * W + px2] = yel;
+                                        if (pixX < W && pixY < H) px[pixY * W + pixX] = yel;
                                     }
                 ejectDecal.SetPixels(px);
                 ejectDecal.Apply(true);
@@ -569,23 +569,23 @@ namespace EjectionSeats
                             float u = (x + 0.5f) / N, v = (y + 0.5f) / N;
                             float cx = u * 2f - 1f, cy = v * 2f - 1f;
                             // noisy outline: multi-octave perlin
-                            float jaw = 0f, amp = 0.5f, freq = 3f;
+                            float noise = 0f, amp = 0.5f, freq = 3f;
                             for (int o = 0; o < 4; o++)
                             {
                                 // Offsets per octave decorrelate the octaves. The amplitudes sum
-                                // to at most 0.9375, so jaw averages about 0.47, and subtracting
+                                // to at most 0.9375, so noise averages about 0.47, and subtracting
                                 // 0.47 below moves the radius both ways.
-                                jaw += amp * Mathf.PerlinNoise(u * freq + 11.3f * o, v * freq + 7.1f * o);
+                                noise += amp * Mathf.PerlinNoise(u * freq + 11.3f * o, v * freq + 7.1f * o);
                                 amp *= 0.5f; freq *= 2.1f;
                             }
-                            float r = Mathf.Sqrt(cx * cx + cy * cy) + (0.47f - jaw) * 0.6f;
+                            float r = Mathf.Sqrt(cx * cx + cy * cy) + (0.47f - noise) * 0.6f;
                             // Fully opaque where r ≤ 0.57 and transparent where r ≥ 0.92.
                             float a = Mathf.Clamp01((0.92f - r) / 0.35f);
                             a = a * a * (3f - 2f * a);
                             // Higher rows (cy > 0) are brighter, so the puff looks lit from the
                             // top.
-                            float shade = 0.74f + 0.26f * Mathf.Clamp01(0.5f + cy * 0.55f + (jaw - 0.47f) * 0.9f);
-                            px[y * N + x] = new Color(shade, shade, shade, a * Mathf.Clamp01(0.7f + jaw * 0.6f));
+                            float shade = 0.74f + 0.26f * Mathf.Clamp01(0.5f + cy * 0.55f + (noise - 0.47f) * 0.9f);
+                            px[y * N + x] = new Color(shade, shade, shade, a * Mathf.Clamp01(0.7f + noise * 0.6f));
                         }
                     puff.SetPixels(px);
                     puff.Apply(true);
