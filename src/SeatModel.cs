@@ -252,7 +252,7 @@ namespace EjectionSeats
             Quaternion rb = Quaternion.AngleAxis(-13f, Vector3.right);
 
             // The main side plates.
-            SidePlate(kit, 0, 0.215f, 0.026f,
+            SidePlate(kit, FRAME, 0.215f, 0.026f,
                 V2(-0.300f, -0.215f), V2(0.130f, -0.215f), V2(0.200f, -0.285f), V2(0.305f, -0.285f),
                 V2(0.325f, -0.200f), V2(0.265f, 0.050f), V2(0.195f, 0.050f), V2(0.150f, -0.035f),
                 V2(-0.100f, -0.035f), V2(-0.155f, 0.005f), BackP(rb, 0.560f, 0.008f), BackP(rb, 0.660f, -0.035f),
@@ -317,7 +317,7 @@ namespace EjectionSeats
             // The firing handle loop between the knees and its stem.
             kit.Slot = WARN;
             Vector3 neck = new Vector3(0f, 0.070f, 0.205f);
-            kit.Tube(MeshKit.Curve(Hoop(neck, Vector3.right, new Vector3(0f, 0.96f, 0.28f).normalized, 0.04f, 0.062f, PAD), 3, true), 0.0105f, 8, true);
+            kit.Tube(MeshKit.Curve(Hoop(neck, Vector3.right, new Vector3(0f, 0.96f, 0.28f).normalized, 0.04f, 0.062f, 10), 3, true), 0.0105f, 8, true);
             kit.Cylinder(neck + new Vector3(0f, -0.075f, -0.020f), neck + new Vector3(0f, 0.040f, 0.012f), 0.007f, 0.007f, 8);
 
             kit.Slot = HANDLE;
@@ -411,7 +411,7 @@ namespace EjectionSeats
                 kit.Slot = METAL;
                 kit.Tube(MeshKit.Curve(new[] {
                     Back(rb, 0.230f, 0.920f, -0.070f), Back(rb, 0.270f, 0.720f, -0.100f),
-                    Back(rb, 0.235f, 0.520f, -0.095f), Back(rb, 0.225f, 0.340f, -0.090f) }, 6, false), 0.012f, PAD, false);
+                    Back(rb, 0.235f, 0.520f, -0.095f), Back(rb, 0.225f, 0.340f, -0.090f) }, 6, false), 0.012f, 10, false);
                 // The headrest after this branch takes whatever slot is current, so the Mk7 path
                 // has to set the cushion slot back after its metal tube.
                 kit.Slot = CUSHION;
@@ -447,14 +447,14 @@ namespace EjectionSeats
             // The face-blind handle over the headrest.
             kit.Slot = HANDLE;
             Vector3 bg0 = Back(rb, -0.170f, 1.090f, 0.120f), bg1 = Back(rb, 0.170f, 1.090f, 0.120f);
-            kit.Tube(new[] { bg0, Vector3.Lerp(bg0, bg1, 0.5f), bg1 }, 0.0165f, PAD, false);
+            kit.Tube(new[] { bg0, Vector3.Lerp(bg0, bg1, 0.5f), bg1 }, 0.0165f, 10, false);
             for (int s = -1; s <= 1; s += 2) kit.Tube(MeshKit.Curve(new[] { Back(rb, s * 0.170f, 1.090f, 0.120f), Back(rb, s * 0.160f, 1.130f, 0.050f), Back(rb, s * 0.12f, 1.130f, -0.030f) }, 5, false), 0.0115f, 8, false);
             if (mk7)
-                for (int s = -1; s <= 1; s += 2) kit.Tube(MeshKit.Curve(Hoop(Back(rb, s * 0.085f, 1.030f, 0.155f), rb * Vector3.right, rb * new Vector3(0f, 0.92f, 0.38f).normalized, 0.058f, 0.075f, PAD), 3, true), 0.0095f, 8, true);
+                for (int s = -1; s <= 1; s += 2) kit.Tube(MeshKit.Curve(Hoop(Back(rb, s * 0.085f, 1.030f, 0.155f), rb * Vector3.right, rb * new Vector3(0f, 0.92f, 0.38f).normalized, 0.058f, 0.075f, 10), 3, true), 0.0095f, 8, true);
 
             // The seat-pan firing handle between the knees.
             Vector3 neck = new Vector3(0f, 0.018f, 0.245f);
-            kit.Tube(MeshKit.Curve(Hoop(neck, Vector3.right, new Vector3(0f, 0.80f, 0.60f).normalized, 0.058f, 0.050f, PAD), 3, true), 0.0115f, 8, true);
+            kit.Tube(MeshKit.Curve(Hoop(neck, Vector3.right, new Vector3(0f, 0.80f, 0.60f).normalized, 0.058f, 0.050f, 10), 3, true), 0.0115f, 8, true);
 
             // Leg-restraint lines.
             kit.Slot = WEB;
@@ -515,7 +515,7 @@ namespace EjectionSeats
             kit.Slot = DARK; kit.Plate(oak.ToArray(), 0.050f, Back(rb, 0f, 0.840f, -0.045f), rb);
 
             // The curved seat pan.
-            var metalB = new Vector3[9];
+            var pan = new Vector3[9];
             for (int i = 0; i < 9; i++)
             {
                 float w = i / 8f, z = Mathf.Lerp(-0.2f, 1.42f, w);
@@ -523,9 +523,9 @@ namespace EjectionSeats
                 // seat z 0.205 and y -0.120 (-0.055 - 0.145 × 0.45). At w = 1 it is at z -0.225
                 // and y about 0.115 (-0.055 + 0.2 × (1 - cos 1.42)), so the pan dips at the front
                 // and rises at the back.
-                metalB[i] = new Vector3(0f, -0.055f - 0.145f * Mathf.Sin(Mathf.Clamp01(1f - w) * Mathf.PI * 0.5f) * 0.45f + 0.200f * (1f - Mathf.Cos(z)) * w, 0.205f - 0.430f * w);
+                pan[i] = new Vector3(0f, -0.055f - 0.145f * Mathf.Sin(Mathf.Clamp01(1f - w) * Mathf.PI * 0.5f) * 0.45f + 0.200f * (1f - Mathf.Cos(z)) * w, 0.205f - 0.430f * w);
             }
-            kit.Slot = PANEL; kit.Strap(MeshKit.Curve(metalB, 3, false), Vector3.up, 0.400f, 0.012f);
+            kit.Slot = PANEL; kit.Strap(MeshKit.Curve(pan, 3, false), Vector3.up, 0.400f, 0.012f);
             SidePlate(kit, PANEL, 0.200f, 0.014f, V2(-0.235f, -0.130f), V2(-0.060f, -0.170f), V2(0.130f, -0.120f),
                 V2(0.215f, -0.055f), V2(0.150f, -0.015f), V2(-0.080f, -0.020f), V2(-0.215f, 0.060f));
 
@@ -546,17 +546,17 @@ namespace EjectionSeats
                 Web(kit, Vector3.up, 0.050f, new Vector3(side * 0.200f, 0.012f, -0.100f), new Vector3(side * 0.130f, 0.012f, 0.000f), new Vector3(side * 0.035f, 0.012f, 0.060f));
                 kit.Slot = DARK;
                 float rx = side * 0.235f;
-                kit.Tube(MeshKit.Curve(new[] { new Vector3(rx, -0.110f, 0.030f), new Vector3(rx, 0.090f, 0.020f), new Vector3(rx, 0.175f, 0.080f), new Vector3(rx, 0.160f, 0.200f), new Vector3(rx, -0.030f, 0.260f), new Vector3(rx, -0.120f, 0.270f) }, 6, false), 0.0135f, PAD, false);
+                kit.Tube(MeshKit.Curve(new[] { new Vector3(rx, -0.110f, 0.030f), new Vector3(rx, 0.090f, 0.020f), new Vector3(rx, 0.175f, 0.080f), new Vector3(rx, 0.160f, 0.200f), new Vector3(rx, -0.030f, 0.260f), new Vector3(rx, -0.120f, 0.270f) }, 6, false), 0.0135f, 10, false);
                 float sx = side * 0.075f, sx2 = side * 0.190f;
-                Vector3[] cord = { new Vector3(sx, -0.150f, 0.220f), new Vector3(sx, -0.265f, 0.470f), new Vector3(sx2, -0.265f, 0.470f), new Vector3(sx2, -0.150f, 0.220f) };
-                kit.Tube(new[] { cord[0], cord[1] }, 0.0115f, 8, false); kit.Tube(new[] { cord[1], cord[2] }, 0.0115f, 8, false); kit.Tube(new[] { cord[2], cord[3] }, 0.0115f, 8);
+                Vector3[] stirrup = { new Vector3(sx, -0.150f, 0.220f), new Vector3(sx, -0.265f, 0.470f), new Vector3(sx2, -0.265f, 0.470f), new Vector3(sx2, -0.150f, 0.220f) };
+                kit.Tube(new[] { stirrup[0], stirrup[1] }, 0.0115f, 8, false); kit.Tube(new[] { stirrup[1], stirrup[2] }, 0.0115f, 8, false); kit.Tube(new[] { stirrup[2], stirrup[3] }, 0.0115f, 8);
                 // These spheres round the two bent corners of the stirrup, where the straight
                 // tubes meet.
-                kit.Sphere(cord[1], 0.0115f, 8); kit.Sphere(cord[2], 0.0115f, 8);
+                kit.Sphere(stirrup[1], 0.0115f, 8); kit.Sphere(stirrup[2], 0.0115f, 8);
                 kit.Tube(new[] { new Vector3(sx, -0.225f, 0.385f), new Vector3(sx2, -0.225f, 0.385f) }, 0.0090f, 8);
                 kit.Tube(new[] { new Vector3(sx, -0.185f, 0.300f), new Vector3(sx2, -0.185f, 0.300f) }, 0.0090f, 8);
                 kit.Slot = METAL;
-                kit.Tube(new[] { new Vector3(side * 0.130f, -0.100f, 0.100f), Back(rb, side * 0.145f, -0.170f, -0.070f) }, 0.0120f, PAD, false);
+                kit.Tube(new[] { new Vector3(side * 0.130f, -0.100f, 0.100f), Back(rb, side * 0.145f, -0.170f, -0.070f) }, 0.0120f, 10, false);
             }
 
             // The gun tube behind the back, with its collars.
@@ -588,7 +588,7 @@ namespace EjectionSeats
         {
             Quaternion rb = Quaternion.AngleAxis(-16f, Vector3.right);
 
-            SidePlate(kit, 0, 0.205f, 0.024f,
+            SidePlate(kit, FRAME, 0.205f, 0.024f,
                 V2(-0.300f, -0.235f), V2(0.110f, -0.235f), V2(0.270f, -0.190f), V2(0.325f, -0.075f),
                 V2(0.285f, -0.015f), V2(0.130f, -0.015f), V2(-0.080f, -0.030f), BackP(rb, 0.330f, 0.012f),
                 BackP(rb, 0.550f, -0.040f), BackP(rb, 0.550f, -0.115f), BackP(rb, -0.120f, -0.115f));
@@ -620,13 +620,13 @@ namespace EjectionSeats
             kit.Slot = CUSHION;
             for (int c = -1; c <= 1; c += 2)
             {
-                Vector3 connector = Back(rb, c * 0.105f, 0.820f, -0.025f);
-                Vector3 tube1 = Back(rb, c * 0.105f, 0.820f, 0.030f);
-                Vector3 tube2 = Back(rb, c * 0.105f, 0.820f, 0.050f);
-                kit.Cylinder(connector, tube1, 0.085f, 0.085f, 24, true, false);
-                // Both pieces share tube1, so the pad reads as one shape: a straight back and a
+                Vector3 padBack = Back(rb, c * 0.105f, 0.820f, -0.025f);
+                Vector3 padMid = Back(rb, c * 0.105f, 0.820f, 0.030f);
+                Vector3 padFace = Back(rb, c * 0.105f, 0.820f, 0.050f);
+                kit.Cylinder(padBack, padMid, 0.085f, 0.085f, 24, true, false);
+                // Both pieces share padMid, so the pad reads as one shape: a straight back and a
                 // face tapering from 0.085 to 0.066.
-                kit.Cylinder(tube1, tube2, 0.085f, 0.066f, 24, false, true);
+                kit.Cylinder(padMid, padFace, 0.085f, 0.066f, 24, false, true);
             }
             // The warning triangle on the headbox.
             kit.Slot = WARN;
@@ -642,7 +642,7 @@ namespace EjectionSeats
                 Web(kit, rb * Vector3.forward, 0.050f, Back(rb, side * 0.090f, 0.700f, 0.050f), Back(rb, side * 0.100f, 0.500f, 0.052f), Back(rb, side * 0.055f, 0.130f, 0.052f));
                 Web(kit, Vector3.up, 0.048f, new Vector3(side * 0.190f, 0.018f, -0.120f), new Vector3(side * 0.110f, 0.018f, -0.040f), new Vector3(side * 0.025f, 0.018f, 0.020f));
                 kit.Slot = TRIM;
-                for (int i = 0; i < 3; i++) { Vector3 c = new Vector3(side * (0.055f + i * 0.055f), -0.225f, 0.170f); kit.Cylinder(c, c + new Vector3(0f, -0.014f, 0.080f), 0.017f, 0.017f, PAD); }
+                for (int i = 0; i < 3; i++) { Vector3 c = new Vector3(side * (0.055f + i * 0.055f), -0.225f, 0.170f); kit.Cylinder(c, c + new Vector3(0f, -0.014f, 0.080f), 0.017f, 0.017f, 10); }
             }
 
             // The belt release.
@@ -652,7 +652,7 @@ namespace EjectionSeats
             // The firing handle loop between the knees.
             kit.Slot = WARN;
             Vector3 neck = new Vector3(0f, 0.070f, 0.170f);
-            kit.Tube(MeshKit.Curve(Hoop(neck, Vector3.right, new Vector3(0f, 0.96f, 0.28f).normalized, 0.035f, 0.075f, PAD), 3, true), 0.0075f, 8, true);
+            kit.Tube(MeshKit.Curve(Hoop(neck, Vector3.right, new Vector3(0f, 0.96f, 0.28f).normalized, 0.035f, 0.075f, 10), 3, true), 0.0075f, 8, true);
 
             Nozzle(kit, nozzles, new Vector3(0f, -0.235f, -0.090f), new Vector3(0f, -1f, -0.20f), 0.72f);
         }
@@ -663,7 +663,7 @@ namespace EjectionSeats
         {
             Quaternion rb = Quaternion.AngleAxis(-15f, Vector3.right);
 
-            SidePlate(kit, 0, 0.205f, 0.024f,
+            SidePlate(kit, FRAME, 0.205f, 0.024f,
                 V2(-0.290f, -0.250f), V2(0.130f, -0.250f), V2(0.270f, -0.190f), V2(0.300f, -0.030f),
                 V2(0.230f, 0.075f), V2(0.130f, 0.025f), V2(-0.140f, 0.025f), BackP(rb, 0.620f, 0.010f),
                 BackP(rb, 0.780f, -0.030f), BackP(rb, 0.780f, -0.120f), BackP(rb, -0.110f, -0.120f));
@@ -679,13 +679,13 @@ namespace EjectionSeats
                 kit.RoundedBox(new Vector3(side * 0.098f, -0.022f, 0.035f), new Vector3(0.178f, 0.070f, 0.400f), 0.035f);
 
             // The back cushion with its rounded top.
-            var seat = new List<Vector2>();
-            seat.Add(new Vector2(-0.165f, -0.360f)); seat.Add(new Vector2(0.165f, -0.360f)); seat.Add(new Vector2(0.175f, 0.200f));
+            var backCushion = new List<Vector2>();
+            backCushion.Add(new Vector2(-0.165f, -0.360f)); backCushion.Add(new Vector2(0.165f, -0.360f)); backCushion.Add(new Vector2(0.175f, 0.200f));
             // Here both arch ends are included, i = 0 to 12. The arch radius of 0.145 is narrower
             // than the 0.175 shoulders, and the top of the arch reaches 0.480.
-            for (int i = 0; i <= 12; i++) { float u = i / 12f * Mathf.PI; seat.Add(new Vector2(Mathf.Cos(u) * 0.145f, 0.360f + Mathf.Sin(u) * 0.120f)); }
-            seat.Add(new Vector2(-0.175f, 0.200f));
-            kit.Slot = CUSHION; kit.Plate(seat.ToArray(), 0.055f, Back(rb, 0f, 0.420f, 0.018f), rb);
+            for (int i = 0; i <= 12; i++) { float u = i / 12f * Mathf.PI; backCushion.Add(new Vector2(Mathf.Cos(u) * 0.145f, 0.360f + Mathf.Sin(u) * 0.120f)); }
+            backCushion.Add(new Vector2(-0.175f, 0.200f));
+            kit.Slot = CUSHION; kit.Plate(backCushion.ToArray(), 0.055f, Back(rb, 0f, 0.420f, 0.018f), rb);
 
             // The warning tag on the back cushion.
             kit.Slot = WARN;
@@ -712,7 +712,7 @@ namespace EjectionSeats
             // The firing handle loop between the knees.
             kit.Slot = WARN;
             Vector3 neck = new Vector3(0f, 0.065f, 0.195f);
-            kit.Tube(MeshKit.Curve(Hoop(neck, Vector3.right, new Vector3(0f, 0.90f, 0.42f).normalized, 0.050f, 0.052f, PAD), 3, true), 0.0095f, 8, true);
+            kit.Tube(MeshKit.Curve(Hoop(neck, Vector3.right, new Vector3(0f, 0.90f, 0.42f).normalized, 0.050f, 0.052f, 10), 3, true), 0.0095f, 8, true);
 
             // Two motors, splayed ±0.05 in x.
             Nozzle(kit, nozzles, new Vector3(-0.090f, -0.250f, -0.100f), new Vector3(-0.05f, -1f, -0.20f), 0.66f);
@@ -729,38 +729,36 @@ namespace EjectionSeats
             var turtle = new[] { new Vector2(-0.160f, -0.020f), new Vector2(0.160f, -0.020f), new Vector2(0.200f, 0.050f),
                                  new Vector2(0.235f, 0.420f), new Vector2(0.215f, 0.600f), new Vector2(0.155f, 0.660f),
                                  new Vector2(-0.155f, 0.660f), new Vector2(-0.215f, 0.600f), new Vector2(-0.235f, 0.420f), new Vector2(-0.200f, 0.050f) };
-            // The literal slots in this builder are the same indices as the constants: 0 frame, 1
-            // cushion, 3 metal, 4 trim, 7 panel, 8 warning, 9 webbing. The flange straps below are
-            // drawn directly with Strap, so they stay in slot 0.
-            kit.Slot = 0; kit.Plate(turtle, 0.024f, Back(rb, 0f, 0.200f, 0f), rb);
+            // The flange straps below are drawn directly with Strap, so they stay in the FRAME slot.
+            kit.Slot = FRAME; kit.Plate(turtle, 0.024f, Back(rb, 0f, 0.200f, 0f), rb);
 
             // The side flanges along the back plate's edges.
             for (int s = -1; s <= 1; s += 2)
                 kit.Strap(new[]{ Back(rb, s * 0.205f, 0.200f, 0.018f), Back(rb, s * 0.232f, 0.600f, 0.018f), Back(rb, s * 0.212f, 0.800f, 0.018f) }, rb * Vector3.right * s, 0.045f, 0.012f);
 
             // The back panel, the headrest and the back cushion.
-            kit.Slot = 7;
+            kit.Slot = PANEL;
             kit.RoundedBox(Back(rb, 0f, 0.550f, 0.016f), new Vector3(0.210f, 0.320f, 0.012f), 0.008f, rb, 4);
-            kit.Slot = 1;
+            kit.Slot = CUSHION;
             kit.RoundedBox(Back(rb, 0f, 0.910f, 0.018f), new Vector3(0.300f, 0.170f, 0.075f), 0.035f, rb, 4);
             kit.RoundedBox(Back(rb, 0f, 0.280f, 0.022f), new Vector3(0.280f, 0.300f, 0.050f), 0.022f, rb, 4);
 
             // The cross tube behind the back, the gun tube and the two rails.
-            kit.Slot = 3;
+            kit.Slot = METAL;
             kit.Tube(new[] { Back(rb, -0.235f, 0.140f, -0.015f), Back(rb, 0.235f, 0.140f, -0.015f) }, 0.015f, 12);
             kit.Cylinder(Back(rb, 0f, -0.200f, -0.075f), Back(rb, 0f, 1.030f, -0.075f), 0.034f, 0.034f, 18);
             for (int side = -1; side <= 1; side += 2)
                 kit.RoundedBox(Back(rb, side * 0.125f, 0.420f, -0.060f), new Vector3(0.028f, 1.150f, 0.040f), 0.006f, rb, 4);
 
             // The side plates framing the seat pan.
-            SidePlate(kit, 0, 0.205f, 0.020f,
+            SidePlate(kit, FRAME, 0.205f, 0.020f,
                 V2(-0.170f, -0.200f), V2(0.130f, -0.200f), V2(0.290f, -0.115f), V2(0.335f, 0.010f),
                 V2(0.270f, 0.030f), V2(0.180f, -0.010f), V2(-0.130f, 0.020f));
             // The seat pan.
-            kit.Slot = 0; kit.RoundedBox(new Vector3(0f, -0.105f, 0.030f), new Vector3(0.390f, 0.050f, 0.390f), 0.008f);
+            kit.Slot = FRAME; kit.RoundedBox(new Vector3(0f, -0.105f, 0.030f), new Vector3(0.390f, 0.050f, 0.390f), 0.008f);
 
             // The seat cushion.
-            kit.Slot = 1; kit.RoundedBox(new Vector3(0f, -0.040f, 0.030f), new Vector3(0.360f, 0.075f, 0.370f), 0.024f);
+            kit.Slot = CUSHION; kit.RoundedBox(new Vector3(0f, -0.040f, 0.030f), new Vector3(0.360f, 0.075f, 0.370f), 0.024f);
 
             // The lap belt halves.
             Web(kit, Vector3.up, 0.042f, new Vector3(-0.120f, 0.004f, -0.090f), new Vector3(-0.030f, 0.008f, 0.040f), new Vector3(0.000f, 0.008f, 0.130f));
@@ -768,24 +766,24 @@ namespace EjectionSeats
             Web(kit, Vector3.up, 0.042f, new Vector3(0.120f, 0.004f, -0.090f), new Vector3(0.030f, 0.008f, 0.040f), new Vector3(0.000f, 0.008f, 0.130f));
 
             // The belt buckle.
-            kit.Slot = 4;
+            kit.Slot = TRIM;
             kit.RoundedBox(new Vector3(0f, 0.012f, 0.085f), new Vector3(0.042f, 0.012f, 0.032f), 0.003f);
 
             // The leg rods, the foot rests and their guards.
             for (int s = -1; s <= 1; s += 2)
             {
                 float rx = s * 0.125f;
-                kit.Slot = 3;
-                kit.Tube(new[]{ new Vector3(rx, -0.140f, 0.200f), new Vector3(rx, -0.285f, 0.400f) }, 0.014f, PAD);
-                kit.Slot = 7; kit.RoundedBox(new Vector3(rx, -0.305f, 0.450f), new Vector3(0.115f, 0.030f, 0.15f), 0.008f, Quaternion.AngleAxis(-18f, Vector3.right), 4);
+                kit.Slot = METAL;
+                kit.Tube(new[]{ new Vector3(rx, -0.140f, 0.200f), new Vector3(rx, -0.285f, 0.400f) }, 0.014f, 10);
+                kit.Slot = PANEL; kit.RoundedBox(new Vector3(rx, -0.305f, 0.450f), new Vector3(0.115f, 0.030f, 0.15f), 0.008f, Quaternion.AngleAxis(-18f, Vector3.right), 4);
                 // The guards stand 0.06 outside each leg rod, at x ±0.185, and are built from a
                 // side profile.
-                kit.Slot = 0; kit.Plate(new[] { V2(0.385f, -0.310f), V2(0.525f, -0.355f), V2(0.525f, -0.285f), V2(0.430f, -0.230f) }, 0.012f, new Vector3(rx + s * 0.06f, 0f, 0f), Side);
-                kit.Slot = 9; kit.RoundedBox(new Vector3(rx, -0.285f, 0.470f), new Vector3(0.090f, 0.012f, 0.030f), 0.003f, Quaternion.AngleAxis(-18f, Vector3.right), 4);
+                kit.Slot = FRAME; kit.Plate(new[] { V2(0.385f, -0.310f), V2(0.525f, -0.355f), V2(0.525f, -0.285f), V2(0.430f, -0.230f) }, 0.012f, new Vector3(rx + s * 0.06f, 0f, 0f), Side);
+                kit.Slot = WEB; kit.RoundedBox(new Vector3(rx, -0.285f, 0.470f), new Vector3(0.090f, 0.012f, 0.030f), 0.003f, Quaternion.AngleAxis(-18f, Vector3.right), 4);
             }
 
-            kit.Slot = 8;
-            kit.Tube(MeshKit.Curve(Hoop(new Vector3(0f, 0.040f, 0.225f), Vector3.right, new Vector3(0f, 0.80f, 0.60f).normalized, 0.052f, 0.040f, PAD), 3, true), 0.009f, 8, true);
+            kit.Slot = WARN;
+            kit.Tube(MeshKit.Curve(Hoop(new Vector3(0f, 0.040f, 0.225f), Vector3.right, new Vector3(0f, 0.80f, 0.60f).normalized, 0.052f, 0.040f, 10), 3, true), 0.009f, 8, true);
 
             // The throat is the gun tube's lower end, and the exhaust follows the back's rake.
             Nozzle(kit, nozzles, Back(rb, 0f, -0.200f, -0.075f), rb * new Vector3(0f, -1f, -0.06f), 0.74f);
@@ -797,7 +795,7 @@ namespace EjectionSeats
         {
             Quaternion rb = Quaternion.AngleAxis(-13f, Vector3.right);
 
-            SidePlate(kit, 0, 0.210f, 0.022f,
+            SidePlate(kit, FRAME, 0.210f, 0.022f,
                 V2(-0.265f, -0.200f), V2(0.130f, -0.200f), V2(0.235f, -0.110f), V2(0.240f, 0.015f),
                 V2(0.135f, 0.045f), V2(-0.115f, 0.075f), BackP(rb, 0.720f, 0.060f), BackP(rb, 1.000f, 0.020f),
                 BackP(rb, 1.040f, -0.050f), BackP(rb, 1.000f, -0.100f), BackP(rb, -0.080f, -0.100f));
