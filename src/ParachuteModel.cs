@@ -41,13 +41,13 @@ namespace EjectionSeats
         public static GameObject Build(SeatVariant v, EjectionSettings S, Vessel sourceVessel)
         {
             float canopyR = S.chuteDiameter * 0.5f;
-            float slr = 0.75f;
-            float col = S.chuteDiameter * 1.05f;
+            float riserLen = 0.75f;
+            float lineLen = S.chuteDiameter * 1.05f;
             // Hub depth below the root: riser length plus the vertical drop of a canopy line of
-            // length col that runs to the rim at radius canopyR. For a 6 m chute, R = 3 and col =
+            // length lineLen that runs to the rim at radius canopyR. For a 6 m chute, R = 3 and lineLen =
             // 6.3, so the root of 30.69 is 5.54 and hubDrop is 6.29. The 0.1 floor keeps the root
             // positive even when the diameter is zero.
-            float hubDrop = slr + Mathf.Sqrt(Mathf.Max(0.1f, col * col - canopyR * canopyR));
+            float hubDrop = riserLen + Mathf.Sqrt(Mathf.Max(0.1f, lineLen * lineLen - canopyR * canopyR));
 
             var root = new GameObject("EjectionSeat_Parachute");
             root.AddComponent<EjectionGenerated>();
@@ -55,7 +55,7 @@ namespace EjectionSeats
             canopy.transform.SetParent(root.transform, false);
             // The canopy's origin is its rim, so the rim sits that 5.54 m of line-drop above the
             // root, with the risers taking up the rest.
-            canopy.transform.localPosition = new Vector3(0f, hubDrop - slr, 0f);
+            canopy.transform.localPosition = new Vector3(0f, hubDrop - riserLen, 0f);
 
             var donors = new List<string>();
             // List order is priority: launch snapshot, then the preset, then stock chutes. Names
@@ -108,7 +108,7 @@ namespace EjectionSeats
             linksGo.AddComponent<MeshRenderer>().sharedMaterial = MatLib.Solid(new Color(0.35f, 0.35f, 0.37f), 0.6f);
 
             var rig = root.AddComponent<ChuteRig>();
-            rig.riserLen = slr;
+            rig.riserLen = riserLen;
             // Lines attach just inside the canopy edge: for R = 3 the hem radius is 2.91.
             rig.hemRadius = canopyR * 0.97f;
             // At least 8 lines, the same floor ProceduralCanopy uses for gores.
@@ -526,7 +526,7 @@ namespace EjectionSeats
                 var cm = new List<Material>();
                 for (int si = 0; si < subIdx.Count; si++)
                 {
-                    var out_ = new List<int>();
+                    var fronts = new List<int>();
                     var backs = new List<int>();
                     var ti = subIdx[si];
                     for (int i = 0; i + 2 < ti.Count; i += 3)
@@ -547,7 +547,7 @@ namespace EjectionSeats
                             // scales it back by canopyR.
                             var p = (verts[id] - new Vector3(centre.x, rimY, centre.z)) / radius;
                             cv.Add(p); cn.Add(norms[id]); cu.Add(uvs[id]);
-                            out_.Add(cv.Count - 1);
+                            fronts.Add(cv.Count - 1);
                             cv.Add(p); cn.Add(-norms[id]); cu.Add(uvs[id]);
                         }
                         // Each triangle adds six vertices: front copies at first, +2 and +4, back
@@ -559,26 +559,26 @@ namespace EjectionSeats
                     }
                     // An empty submesh is dropped together with its material, keeping ci and cm
                     // the same length.
-                    if (out_.Count == 0) continue;
+                    if (fronts.Count == 0) continue;
                     // Back faces follow all front faces inside the same submesh, so each material
                     // covers both sides.
-                    out_.AddRange(backs);
-                    ci.Add(out_);
+                    fronts.AddRange(backs);
+                    ci.Add(fronts);
                     cm.Add(subMats[si]);
                 }
                 if (cv.Count == 0) { cache[donorPart] = null; return null; }
 
-                var cm2 = new Mesh();
-                cm2.name = "EjectionSeat_StockCanopy_" + donorPart;
+                var canopyMesh = new Mesh();
+                canopyMesh.name = "EjectionSeat_StockCanopy_" + donorPart;
                 // 16-bit indices stop at 65535, so a larger mesh switches to 32-bit.
-                if (cv.Count > 65000) cm2.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
-                cm2.SetVertices(cv);
-                cm2.SetNormals(cn);
-                cm2.SetUVs(0, cu);
-                cm2.subMeshCount = ci.Count;
-                for (int si = 0; si < ci.Count; si++) cm2.SetTriangles(ci[si], si);
-                cm2.RecalculateBounds();
-                cm2.RecalculateTangents();
+                if (cv.Count > 65000) canopyMesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+                canopyMesh.SetVertices(cv);
+                canopyMesh.SetNormals(cn);
+                canopyMesh.SetUVs(0, cu);
+                canopyMesh.subMeshCount = ci.Count;
+                for (int si = 0; si < ci.Count; si++) canopyMesh.SetTriangles(ci[si], si);
+                canopyMesh.RecalculateBounds();
+                canopyMesh.RecalculateTangents();
                 var materials = cm.ToArray();
                 // A live canopy shares the flying part's own materials, so they are copied before the rim lighting is switched off.
                 if (key.StartsWith("live:"))
@@ -592,7 +592,7 @@ namespace EjectionSeats
                         if (instanced.HasProperty("_RimFalloff")) instanced.SetFloat("_RimFalloff", 0f);
                         materials[i] = instanced;
                     }
-                c = new StockCanopy { mesh = cm2, mats = materials };
+                c = new StockCanopy { mesh = canopyMesh, mats = materials };
             }
             catch (System.Exception ex)
             {
