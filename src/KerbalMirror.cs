@@ -247,10 +247,10 @@ namespace EjectionSeats
             transform.localPosition = conv * (iq * (srcRoot.position - im.transform.position));
             transform.localRotation = conv * (iq * srcRoot.rotation);
             var ils = im.transform.lossyScale;
-            var drs = srcRoot.lossyScale;
+            var srcScale = srcRoot.lossyScale;
             // Divides out the interior's world scale. Example: source 1 under an interior at 0.5
             // gives local scale 2.
-            transform.localScale = new Vector3(drs.x / Safe(ils.x), drs.y / Safe(ils.y), drs.z / Safe(ils.z));
+            transform.localScale = new Vector3(srcScale.x / Safe(ils.x), srcScale.y / Safe(ils.y), srcScale.z / Safe(ils.z));
             // Below the root the hierarchies match, so local transforms copy one to one.
             for (int i = 1; i < src.Count; i++)
             {

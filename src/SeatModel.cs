@@ -498,21 +498,21 @@ namespace EjectionSeats
             for (int i = 0; i < 2; i++) kit.RoundedBox(Back(rb, 0f, 0.1f + i * 0.36f, -0.085f), new Vector3(0.280f, 0.035f, 0.035f), 0.006f, rb, 4);
 
             // The arched headrest plate.
-            var oak = new List<Vector2>();
-            oak.Add(new Vector2(-0.112f, -0.105f));
-            oak.Add(new Vector2(0.112f, -0.105f));
-            oak.Add(new Vector2(0.125f, -0.080f));
-            oak.Add(new Vector2(0.125f, 0.035f));
+            var headrest = new List<Vector2>();
+            headrest.Add(new Vector2(-0.112f, -0.105f));
+            headrest.Add(new Vector2(0.112f, -0.105f));
+            headrest.Add(new Vector2(0.125f, -0.080f));
+            headrest.Add(new Vector2(0.125f, 0.035f));
             // u covers only the open range, i = 1 to 11, because the arch ends (±0.125, 0.035) are
             // added explicitly before and after. The arch runs from right to left over the top,
             // which keeps the outline's winding.
             for (int i = 1; i < 12; i++)
             {
                 float u = i / 12f * Mathf.PI;
-                oak.Add(new Vector2(Mathf.Cos(u) * 0.125f, 0.035f + Mathf.Sin(u) * 0.105f));
+                headrest.Add(new Vector2(Mathf.Cos(u) * 0.125f, 0.035f + Mathf.Sin(u) * 0.105f));
             }
-            oak.Add(new Vector2(-0.125f, 0.035f)); oak.Add(new Vector2(-0.125f, -0.080f));
-            kit.Slot = DARK; kit.Plate(oak.ToArray(), 0.050f, Back(rb, 0f, 0.840f, -0.045f), rb);
+            headrest.Add(new Vector2(-0.125f, 0.035f)); headrest.Add(new Vector2(-0.125f, -0.080f));
+            kit.Slot = DARK; kit.Plate(headrest.ToArray(), 0.050f, Back(rb, 0f, 0.840f, -0.045f), rb);
 
             // The curved seat pan.
             var pan = new Vector3[9];
